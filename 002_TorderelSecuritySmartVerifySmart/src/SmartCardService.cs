@@ -871,7 +871,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 try
                 {
                     // Only which side of one the PIN length falls on is logged.
-                    this.logger.LogInformation(pin.Length > 1 ? "Authenticate: Parameter pin.length > 1" : "Authenticate: Parameter pin.length =< 1");
+                    this.logger.LogInformation(pin?.Length > 1 ? "Authenticate: Parameter pin.length > 1" : "Authenticate: Parameter pin.length =< 1");
                     using var certificateSelector = new CertificateSelector(this.logger);
                     CertResponse authCertCertResponse = certificateSelector.SelectAuthCert();
                     this.logger.LogInformation("{AuthenticateInfo}: authCert CertResponse = {authCertCertResponse}", "Authenticate", authCertCertResponse);
