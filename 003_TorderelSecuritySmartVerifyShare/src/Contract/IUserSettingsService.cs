@@ -9,6 +9,9 @@ using System.Threading.Tasks;
 
 namespace Torderel.Security.SmartVerify.Shared.Contract
 {
+    // Without the alias, SmartCard would name the namespace Torderel.Security.SmartVerify.SmartCard.
+    using SmartCard = Torderel.Security.SmartVerify.Shared.Services.UserSettingsServiceDtos.SmartCard;
+
     public interface IUserSettingsService
     {
         Task LoadAsync();

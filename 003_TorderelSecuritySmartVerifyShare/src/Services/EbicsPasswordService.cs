@@ -3,10 +3,14 @@ using Torderel.Security.SmartVerify.Shared.Services.UserSettingsServiceDtos;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
+using System.Security;
 using System.Threading.Tasks;
 
 namespace Torderel.Security.SmartVerify.Shared.Services
 {
+	// Without the alias, SmartCard would name the namespace Torderel.Security.SmartVerify.SmartCard.
+	using SmartCard = Torderel.Security.SmartVerify.Shared.Services.UserSettingsServiceDtos.SmartCard;
+
 	/// <summary>
 	/// Provides encrypt, save, and load service for the EBICS password that is associated with a specific EBICS ID on a Smart Card.
 	/// </summary>
@@ -38,7 +42,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 		/// <param name="ebicsId">EBICS ID.</param>
 		/// <param name="ebicsName">EBICS name.</param>
 		/// <param name="password">EBICS password.</param>
-		public async Task SavePasswordAsync(string ebicsId, string ebicsName, string password)
+		public async Task SavePasswordAsync(string ebicsId, string ebicsName, SecureString password)
 		{
 			logger.LogInformation("{0} EBICS ID: {1}", nameof(this.SavePasswordAsync), ebicsId);
 
@@ -68,12 +72,12 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 		/// </summary>
 		/// <param name="encryptedPassword">Encrypted password to decrypt.</param>
 		/// <returns>the EBICS password.</returns>
-		public async Task<string> DecryptPasswordAsync(string encryptedPassword)
+		public async Task<SecureString> DecryptPasswordAsync(string encryptedPassword)
 		{
 			logger.LogInformation(nameof(this.DecryptPasswordAsync));
 
-			string password = string.Empty;
-			// A null or empty value means no stored password and returns an empty string without
+			SecureString password = new SecureString();
+			// A null or empty value means no stored password and returns an empty SecureString without
 			// calling the card.
 			if (!string.IsNullOrEmpty(encryptedPassword))
 			{

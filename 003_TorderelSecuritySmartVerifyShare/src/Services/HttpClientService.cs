@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Http;
+using System.Security;
 
 using Torderel.Security.SmartVerify.Shared.Contract;
 
@@ -9,18 +10,18 @@ using Microsoft.Extensions.Logging;
 namespace Torderel.Security.SmartVerify.Shared.Services
 {
     /// <summary>
-    /// Hands out HttpClient instances shaped by the last proxy settings passed to SetProxy; until
+    /// Hands out an HttpClient shaped by the last proxy settings passed to SetProxy; until
     /// SetProxy is called, the proxy is off.
     /// </summary>
     public class HttpClientService : IHttpClientService
     {
         private readonly ILogger<HttpClientService> logger;
 
-        private bool proxyEnabled;
+        private ProxyMode proxyMode;
         private bool bypassOnLocal;
         private string hostname;
         private string userName;
-        private string userPassword;
+        private SecureString userPassword;
         private int port;
 
         /// <inheritdoc />
@@ -29,7 +30,13 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         public HttpClientService(ILogger<HttpClientService> logger)
         {
             this.logger = logger;
+            HttpClient = CreateHttpClient();
         }
+
+        /// <summary>
+        /// Built by CreateHttpClient, and built anew by every SetProxy.
+        /// </summary>
+        public HttpClient HttpClient { get; private set; }
 
         /// <summary>
         /// Builds a new client and handler on every call, so a client already created keeps its
@@ -37,28 +44,29 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         /// </summary>
         public HttpClient CreateHttpClient()
         {
-            logger.LogInformation("CreateHttpClient", "UseProxy: {0}", proxyEnabled);
+            logger.LogInformation("{0} ProxyMode: {1}", "CreateHttpClient", proxyMode);
 
-            if (!proxyEnabled)
+            // SystemProxy leaves the proxy to the system's settings; NoProxy, and Undefined before
+            // SetProxy, use no proxy at all.
+            if (proxyMode != ProxyMode.CustomProxy)
             {
-                return new HttpClient();
+                return new HttpClient(new HttpClientHandler { UseProxy = proxyMode == ProxyMode.SystemProxy });
             }
 
             var proxyUri = new UriBuilder
             {
                 Host = hostname,
                 Port = port,
-                UserName = userName,
             };
 
-            // The password is only put into the proxy URI when a non-blank user name is set, so a
+            var proxy = new WebProxy(proxyUri.Uri, bypassOnLocal);
+
+            // Credentials are only given to the proxy when a non-blank user name is set, so a
             // password alone never reaches the proxy.
             if (!string.IsNullOrWhiteSpace(userName))
             {
-                proxyUri.Password = userPassword;
+                proxy.Credentials = new NetworkCredential(userName, userPassword);
             }
-
-            var proxy = new WebProxy(proxyUri.Uri, bypassOnLocal);
 
             var clientHandler = new HttpClientHandler
             {
@@ -70,32 +78,33 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         }
 
         public void SetProxy(
-            bool useProxy,
+            ProxyMode proxyMode,
             bool bypassProxyOnLocal,
             string proxyHostname,
             int proxyPort,
             string proxyUserName,
-            string proxyUserPassword)
+            SecureString proxyUserPassword)
         {
             // Only whether a user name is set gets logged, never the name or password.
             logger.LogInformation(
-                "{0} UseProxy: {1} BypassOnLocal: {2} ProxyHostname: {3}:{4} WithCredentials: {5}",
+                "{0} ProxyMode: {1} BypassOnLocal: {2} ProxyHostname: {3}:{4} WithCredentials: {5}",
                 "SetProxy",
-                useProxy,
+                proxyMode,
                 bypassProxyOnLocal,
                 proxyHostname,
                 proxyPort,
                 !string.IsNullOrWhiteSpace(proxyUserName));
 
-            proxyEnabled = useProxy;
+            this.proxyMode = proxyMode;
             bypassOnLocal = bypassProxyOnLocal;
             hostname = proxyHostname;
             port = proxyPort;
             userName = proxyUserName;
             userPassword = proxyUserPassword;
+            HttpClient = CreateHttpClient();
 
-            // Raised after every field is assigned, so a handler that calls CreateHttpClient sees
-            // the new settings.
+            // Raised after every field is assigned and HttpClient is rebuilt, so a handler sees the
+            // new settings.
             ConfigurationChanged?.Invoke(this, EventArgs.Empty);
         }
     }

@@ -1,9 +1,11 @@
 using System;
+using System.Security;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Torderel.Security.SmartVerify.Shared.Contract;
 using Torderel.Security.SmartVerify.Shared.Services.TmsRestApiServiceDtos;
 using Torderel.Security.SmartVerify.SmartCard.Contract;
+using Torderel.Security.SmartVerify.Utilities;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography.X509Certificates;
 
@@ -94,13 +96,13 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
 
     public X509Certificate2 Certificate { get; private set; }
 
-    public async Task<AuthenticateResult> AuthenticateAsync(string pin)
+    public async Task<AuthenticateResult> AuthenticateAsync(SecureString pin, X509Certificate2 certificate)
     {
         logger.LogInformation("AuthenticateAsync");
 
         // The card calls block, so they run on the thread pool; ConfigureAwait(true) resumes on
         // the caller's context so property setters raise their Changed events there.
-        var authenticateResponse = await Task.Run(() => smartCardService.Authenticate(pin)).ConfigureAwait(true);
+        var authenticateResponse = await Task.Run(() => smartCardService.Authenticate(pin, certificate)).ConfigureAwait(true);
         AuthenticateResult authenticateResult;
         if (authenticateResponse.IsAuthenticated)
         {
@@ -108,7 +110,7 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
 
             var userNameResponse = await Task.Run(() => smartCardService.GetUserName()).ConfigureAwait(true);
 
-            if (userNameResponse.ErrorState == UserNameResponse.ErrorStateEnum.Success)
+            if (userNameResponse.ErrorState == UserNameResponse.ErrorStateEnum.Successful)
             {
                 logger.LogInformation("Received certificate username successfully.");
 
@@ -155,7 +157,7 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
     /// <summary>
     /// Returns an empty string on failure instead of throwing; callers must treat empty as failed.
     /// </summary>
-    public async Task<string> EncryptAsync(string text, string pubCert)
+    public async Task<string> EncryptAsync(SecureString text, string pubCert)
     {
         logger.LogInformation("EncryptAsync");
 
@@ -163,7 +165,7 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
         var encryptedText = string.Empty;
 
         var encryptResponse = await Task.Run(() => smartCardService.Encrypt(text, pubCert)).ConfigureAwait(true);
-        if (encryptResponse.ErrorState == EncryptResponse.ErrorStateEnum.Success)
+        if (encryptResponse.ErrorState == EncryptResponse.ErrorStateEnum.Successful)
         {
             encryptedText = encryptResponse.Response;
             logger.LogInformation("Text encrypted successful.");
@@ -188,7 +190,7 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
         var serializedJson = JsonSerializer.SerializeToUtf8Bytes(response);
 
         var signResponse = await Task.Run(() => smartCardService.Sign(serializedJson)).ConfigureAwait(true);
-        if (signResponse.ErrorState == SignResponse.ErrorStateEnum.Success)
+        if (signResponse.ErrorState == SignResponse.ErrorStateEnum.Successful)
         {
             signedText = signResponse.Response;
             logger.LogInformation("Text signed successful.");
@@ -202,7 +204,7 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
         return signedText;
     }
 
-    public async Task<string> EncryptPasswordAsync(string plainPassword)
+    public async Task<string> EncryptPasswordAsync(SecureString plainPassword)
     {
         logger.LogInformation("EncryptPasswordAsync");
 
@@ -210,7 +212,7 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
 
         // Null, empty and whitespace-only passwords are never sent to the card and give an empty
         // string.
-        if (string.IsNullOrWhiteSpace(plainPassword))
+        if (plainPassword.IsNullOrWhiteSpace())
         {
             logger.LogInformation("Nothing encrypted, password was empty.");
         }
@@ -218,7 +220,7 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
         {
             var encryptPasswordResponse =
                 await Task.Run(() => smartCardService.EncryptPassword(plainPassword)).ConfigureAwait(true);
-            if (encryptPasswordResponse.ErrorState == EncryptPasswordResponse.ErrorStateEnum.Success)
+            if (encryptPasswordResponse.ErrorState == EncryptPasswordResponse.ErrorStateEnum.Successful)
             {
                 // The CMS bytes are stored as Base64; DecryptPasswordAsync expects exactly this
                 // form back.
@@ -234,11 +236,11 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
         return encryptedPassword;
     }
 
-    public async Task<string> DecryptPasswordAsync(string base64EncodedEncryptedPassword)
+    public async Task<SecureString> DecryptPasswordAsync(string base64EncodedEncryptedPassword)
     {
         logger.LogInformation("DecryptPasswordAsync");
 
-        var password = string.Empty;
+        var password = new SecureString();
         if (string.IsNullOrWhiteSpace(base64EncodedEncryptedPassword))
         {
             logger.LogInformation("Nothing decrypted, password was empty.");
@@ -252,7 +254,7 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
                 var encryptedPassword = Convert.FromBase64String(base64EncodedEncryptedPassword);
                 var decryptPasswordResponse =
                     await Task.Run(() => smartCardService.DecryptPassword(encryptedPassword)).ConfigureAwait(true);
-                if (decryptPasswordResponse.ErrorState == DecryptPasswordResponse.ErrorStateEnum.Success)
+                if (decryptPasswordResponse.ErrorState == DecryptPasswordResponse.ErrorStateEnum.Successful)
                 {
                     password = decryptPasswordResponse.Password;
                     logger.LogInformation("Password decrypted successful.");
@@ -319,19 +321,18 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
         logger.LogInformation("SmartCardState changed to: {0}", state);
         switch (state)
         {
-            case SmartCardState.NoSmartCardReaderDriver:
-            case SmartCardState.NoSmartCardReader:
-            case SmartCardState.NoSmartCard:
+            case SmartCardState.Removed:
+            case SmartCardState.Terminated:
                 // Sign out before clearing IsSmartCardInserted, so handlers of
                 // IsSmartCardInsertedChanged already see IsAuthenticated false and an empty
                 // UserName.
                 DeAuthenticate();
                 IsSmartCardInserted = false;
                 break;
-            // Card present but not signed in: any reinsert or initialization change drops the
-            // session, so a new card never inherits the previous user's certificate.
-            case SmartCardState.SmartCardNotInitialized:
-            case SmartCardState.SmartCardInitialized:
+            // Card present but not signed in: any insert or change of card drops the session, so
+            // a new card never inherits the previous user's certificate.
+            case SmartCardState.Inserted:
+            case SmartCardState.Changed:
                 DeAuthenticate();
                 IsSmartCardInserted = true;
                 break;
@@ -348,15 +349,15 @@ public class SmartCardServiceAdapter : IDisposable, ISmartCardServiceAdapter
         logger.LogInformation("KeyboardMode changed to: {0}", keyboardMode);
         switch (keyboardMode)
         {
-            case KeyboardMode.NoKeypadReader:
-            case KeyboardMode.Unknown:
-                // Any change of reader mode signs the user out, including a change to Numeric, so
-                // the PIN is always entered again on the reader now in use.
+            case KeyboardMode.StateUnknown:
+            case KeyboardMode.InternalPin:
+                // Any change of reader mode signs the user out, including a change to ExternalPin,
+                // so the PIN is always entered again on the reader now in use.
                 DeAuthenticate();
                 IsKeyPadReader = false;
                 break;
 
-            case KeyboardMode.Numeric:
+            case KeyboardMode.ExternalPin:
                 DeAuthenticate();
                 IsKeyPadReader = true;
                 break;

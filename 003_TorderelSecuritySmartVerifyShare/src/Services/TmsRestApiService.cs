@@ -103,14 +103,14 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         /// Contains all current transactions (keys) and
         /// transactions with raw data (key and value) in a ConcurrentDictionary.
         /// </summary>
-        public IDictionary<string, (Transaction Transaction, string RawData)> Transactions { get; }
+        public IDictionary<string, (Transaction transaction, string rawData)> Transactions { get; }
         #endregion
         #region EVENTHANDLER
         /// <summary>
         /// Raised only after the ID and its deserialized transaction were stored, so a handler can
         /// look the ID up in Transactions.
         /// </summary>
-        public event EventHandler<(string Id, Transaction Transaction)>? TransactionAdded;
+        public event EventHandler<(string transactionId, Transaction transaction)>? TransactionAdded;
         /// <summary>
         /// <para>
         /// TmsRestApiService polls the TMS server for new or removed transactions.
@@ -183,7 +183,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
                     // HTTP or parse error it is left unchanged rather than emptied.
                     if (error == TmsApiError.None)
                     {
-                        await UpdateTransactionsInternAsync(transactionIds).ConfigureAwait(true);
+                        error = await UpdateTransactionsInternAsync(transactionIds).ConfigureAwait(true);
                     }
                     result = error;
                 }

@@ -4,6 +4,7 @@
  * during construction. The fetch runs on every call to TryGetApplicationUpdateNotificationAsync,
  * which returns null on the failures it handles.
  */
+using System.Net.Http;
 using System.Text.Json;
 using Torderel.Security.SmartVerify.Shared.Contract;
 using Torderel.Security.SmartVerify.Shared.Contract.Entities;

@@ -2,17 +2,22 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Torderel.Security.SmartVerify.Shared.Contract;
 using Torderel.Security.SmartVerify.Shared.Services.UserSettingsServiceDtos;
+using Torderel.Security.SmartVerify.Utilities;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
 namespace Torderel.Security.SmartVerify.Shared.Services
 {
+    // Without the alias, SmartCard would name the namespace Torderel.Security.SmartVerify.SmartCard.
+    using SmartCard = Torderel.Security.SmartVerify.Shared.Services.UserSettingsServiceDtos.SmartCard;
+
     public class UserSettingsService : IUserSettingsService
     {
         private readonly ILogger<UserSettingsService> logger;
@@ -35,11 +40,11 @@ namespace Torderel.Security.SmartVerify.Shared.Services
             // Defaults used until LoadAsync succeeds, and kept if loading fails.
             userSettings = new UserSettings { Version = 1 };
             LoggingSettings = new LoggingSettings();
-            ProxySettings = new ProxySettings();
+            ProxySettings = new SecureProxySettings();
             SmartCards = new ConcurrentDictionary<string, SmartCard>();
         }
 
-        public ProxySettings ProxySettings { get; set; }
+        public SecureProxySettings ProxySettings { get; set; }
 
         public LoggingSettings LoggingSettings { get; set; }
 
@@ -116,7 +121,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         {
             // A copy is built so the decrypted password lives only in the public ProxySettings,
             // never in userSettings, which keeps the encrypted form for saving.
-            var proxySettings = new ProxySettings()
+            var proxySettings = new SecureProxySettings()
             {
                 UserName = userSettings.ProxySettings.UserName,
                 BypassOnLocal = userSettings.ProxySettings.BypassOnLocal,
@@ -154,16 +159,17 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 
         /// <summary>
         /// Returns the Base64 of the encrypted UTF-8 bytes, or an empty string when encryption
-        /// fails; a null password ends up as ArgumentNullException and thus as an empty string.
+        /// fails.
         /// </summary>
-        private string Protect(string unprotectedPassword)
+        private string Protect(SecureString unprotectedPassword)
         {
             var protectedPassword = string.Empty;
             try
             {
+                using var unprotectedBytes = unprotectedPassword.ToUnprotectedBytesUtf8Decoded();
                 protectedPassword = Convert.ToBase64String(
                         ProtectedData.Protect(
-                            Encoding.UTF8.GetBytes(unprotectedPassword), null, DataProtectionScope.CurrentUser));
+                            unprotectedBytes.Values, null, DataProtectionScope.CurrentUser));
             }
             catch (ArgumentNullException aex)
             {
@@ -196,15 +202,15 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         /// <summary>
         /// Reverses Protect; only the Windows user who encrypted the value can decrypt it.
         /// </summary>
-        private string Unprotect(string protectedPasswordBase64)
+        private SecureString Unprotect(string protectedPasswordBase64)
         {
-            var unprotectedPassword = string.Empty;
+            var unprotectedPassword = new SecureString();
             if (!string.IsNullOrWhiteSpace(protectedPasswordBase64))
             {
                 try
                 {
                     var unprotectedByteArray = ProtectedData.Unprotect(Convert.FromBase64String(protectedPasswordBase64), null, DataProtectionScope.CurrentUser);
-                    unprotectedPassword = Encoding.UTF8.GetString(unprotectedByteArray);
+                    unprotectedPassword = unprotectedByteArray.ToSecureStringUtf8Encoded();
                 }
                 catch (ArgumentNullException aex)
                 {
