@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Interop;
+using Torderel.Security.SmartVerify.App.ViewModels.Contract;
 using Torderel.Security.SmartVerify.SmartCard.Contract;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -14,6 +15,7 @@ namespace Torderel.Security.SmartVerify.App.Views
         public MainWindow()
         {
             InitializeComponent();
+            DataContext = App.ServiceProvider.GetRequiredService<IMainViewModel>();
         }
 
         /// <summary>
@@ -28,7 +30,7 @@ namespace Torderel.Security.SmartVerify.App.Views
             {
                 var siPaHostApi = App.ServiceProvider.GetRequiredService<ISiPaHostApi>();
                 mainWindowHwndSource.AddHook(siPaHostApi.WndProc);
-                siPaHostApi.SetHandlePtr(mainWindowHwndSource.Handle);
+                siPaHostApi.SetWndHandlePtr(mainWindowHwndSource.Handle);
             }
         }
     }

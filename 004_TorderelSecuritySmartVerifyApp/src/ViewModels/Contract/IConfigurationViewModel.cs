@@ -1,0 +1,13 @@
+/*
+ * The configuration screen's view model: proxy settings, default log level and log folder.
+ */
+namespace Torderel.Security.SmartVerify.App.ViewModels.Contract
+{
+    public interface IConfigurationViewModel
+    {
+        /// <summary>
+        /// Hands the proxy of the user settings to IHttpClientService.
+        /// </summary>
+        void ApplyProxySettings();
+    }
+}
