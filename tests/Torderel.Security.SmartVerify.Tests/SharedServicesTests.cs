@@ -324,9 +324,11 @@ public class SharedServicesTests
         var handlerField = typeof(HttpMessageInvoker).GetField("_handler", BindingFlags.NonPublic | BindingFlags.Instance)!;
         HttpClientHandler Handler() => (HttpClientHandler)handlerField.GetValue(service.HttpClient);
         Assert.False(Handler().UseProxy);
+        service.HttpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "token");
 
         service.SetProxy(ProxyMode.SystemProxy, false, null, 0, null, null);
         Assert.True(Handler().UseProxy);
+        Assert.Equal("token", service.HttpClient.DefaultRequestHeaders.Authorization?.Parameter);
         Assert.Null(Handler().Proxy);
 
         service.SetProxy(ProxyMode.NoProxy, false, "proxy.test", 8080, null, null);

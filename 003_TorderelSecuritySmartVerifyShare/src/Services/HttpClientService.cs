@@ -101,7 +101,11 @@ namespace Torderel.Security.SmartVerify.Shared.Services
             port = proxyPort;
             userName = proxyUserName;
             userPassword = proxyUserPassword;
+            // The new client keeps the bearer token that TmsRestApiService set on the old one, so a
+            // post before the next update is still authorized.
+            var authorization = HttpClient.DefaultRequestHeaders.Authorization;
             HttpClient = CreateHttpClient();
+            HttpClient.DefaultRequestHeaders.Authorization = authorization;
 
             // Raised after every field is assigned and HttpClient is rebuilt, so a handler sees the
             // new settings.
