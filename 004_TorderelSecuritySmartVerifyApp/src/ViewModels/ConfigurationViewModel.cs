@@ -17,8 +17,8 @@ using Torderel.Security.SmartVerify.Utilities;
 namespace Torderel.Security.SmartVerify.App.ViewModels
 {
     /// <summary>
-    /// View model of ConfigurationUserControl. Its properties read and write the user settings
-    /// held by IUserSettingsService, which LoadAsync may replace.
+    /// View model of ConfigurationUserControl. Its properties hold the edits, which Show fills
+    /// from the user settings held by IUserSettingsService and SaveAsync writes into them.
     /// </summary>
     public class ConfigurationViewModel : ViewModelBase, IConfigurationViewModel
     {
@@ -30,6 +30,13 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
         private readonly ILogger<ConfigurationViewModel> logger;
         private readonly IUserSettingsService userSettingsService;
         private readonly IHttpClientService httpClientService;
+
+        private bool useProxy;
+        private string hostname;
+        private int port;
+        private string userName;
+        private bool bypassOnLocal;
+        private string logLevel;
 
         public ConfigurationViewModel(
             ILogger<ConfigurationViewModel> logger,
@@ -49,32 +56,32 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
 
         public bool UseProxy
         {
-            get => userSettingsService.ProxySettings.UseProxy;
-            set => userSettingsService.ProxySettings.UseProxy = value;
+            get => useProxy;
+            set => SetProperty(ref useProxy, value);
         }
 
         public string Hostname
         {
-            get => userSettingsService.ProxySettings.Hostname;
-            set => userSettingsService.ProxySettings.Hostname = value;
+            get => hostname;
+            set => SetProperty(ref hostname, value);
         }
 
         public int Port
         {
-            get => userSettingsService.ProxySettings.Port;
-            set => userSettingsService.ProxySettings.Port = value;
+            get => port;
+            set => SetProperty(ref port, value);
         }
 
         public string UserName
         {
-            get => userSettingsService.ProxySettings.UserName;
-            set => userSettingsService.ProxySettings.UserName = value;
+            get => userName;
+            set => SetProperty(ref userName, value);
         }
 
         public bool BypassOnLocal
         {
-            get => userSettingsService.ProxySettings.BypassOnLocal;
-            set => userSettingsService.ProxySettings.BypassOnLocal = value;
+            get => bypassOnLocal;
+            set => SetProperty(ref bypassOnLocal, value);
         }
 
         /// <summary>
@@ -83,17 +90,29 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
         public string[] LogLevels { get; } = Enum.GetNames<Microsoft.Extensions.Logging.LogLevel>();
 
         /// <summary>
-        /// Gets or sets the default log level of the user settings.
+        /// Gets or sets the default log level.
         /// </summary>
         public string LogLevel
         {
-            get => userSettingsService.LoggingSettings.LogLevel.TryGetValue(DefaultLogLevelKey, out var logLevel) ? logLevel : null;
-            set => userSettingsService.LoggingSettings.LogLevel[DefaultLogLevelKey] = value;
+            get => logLevel;
+            set => SetProperty(ref logLevel, value);
         }
 
         public string LogFileDirectory { get; }
 
         public ICommand SaveCommand { get; }
+
+        /// <inheritdoc />
+        public void Show()
+        {
+            var proxySettings = userSettingsService.ProxySettings;
+            UseProxy = proxySettings.UseProxy;
+            Hostname = proxySettings.Hostname;
+            Port = proxySettings.Port;
+            UserName = proxySettings.UserName;
+            BypassOnLocal = proxySettings.BypassOnLocal;
+            LogLevel = userSettingsService.LoggingSettings.LogLevel.TryGetValue(DefaultLogLevelKey, out var defaultLogLevel) ? defaultLogLevel : null;
+        }
 
         /// <inheritdoc />
         public void ApplyProxySettings()
@@ -109,15 +128,27 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
         }
 
         /// <summary>
-        /// Saves the settings and applies the proxy; an empty password keeps the saved one.
+        /// Writes the edits into the user settings, saves them and applies the proxy; an empty
+        /// password keeps the saved one, and no chosen log level keeps the saved level.
         /// </summary>
-        private async Task SaveAsync(SecureString proxyPassword)
+        internal async Task SaveAsync(SecureString proxyPassword)
         {
             logger.LogInformation(nameof(SaveAsync));
 
+            var proxySettings = userSettingsService.ProxySettings;
+            proxySettings.UseProxy = UseProxy;
+            proxySettings.Hostname = Hostname;
+            proxySettings.Port = Port;
+            proxySettings.UserName = UserName;
+            proxySettings.BypassOnLocal = BypassOnLocal;
+            if (LogLevel != null)
+            {
+                userSettingsService.LoggingSettings.LogLevel[DefaultLogLevelKey] = LogLevel;
+            }
+
             if (!proxyPassword.IsNullOrEmpty())
             {
-                userSettingsService.ProxySettings.UserPassword = proxyPassword;
+                proxySettings.UserPassword = proxyPassword;
             }
 
             await userSettingsService.SaveAsync().ConfigureAwait(true);

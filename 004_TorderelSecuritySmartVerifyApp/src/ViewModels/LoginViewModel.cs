@@ -36,11 +36,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
             // The parameter is the PIN box; its SecurePassword is the PIN.
             LoginCommand = commandFactory.CreateAsync(parameter => LoginAsync((parameter as PasswordBox)?.SecurePassword));
 
-            this.smartCardServiceAdapter.IsKeyPadReaderChanged += (_, _) =>
-            {
-                OnPropertyChanged(nameof(IsKeyPadReader));
-                OnPropertyChanged(nameof(IsPinBoxVisible));
-            };
+            this.smartCardServiceAdapter.IsKeyPadReaderChanged += OnSmartCardServiceAdapterIsKeyPadReaderChanged;
         }
 
         /// <summary>
@@ -82,6 +78,12 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
 
             var authenticateResult = await smartCardServiceAdapter.AuthenticateAsync(pin, null).ConfigureAwait(true);
             Message = GetMessage(authenticateResult);
+        }
+
+        private void OnSmartCardServiceAdapterIsKeyPadReaderChanged(object sender, bool isKeyPadReader)
+        {
+            OnPropertyChanged(nameof(IsKeyPadReader));
+            OnPropertyChanged(nameof(IsPinBoxVisible));
         }
 
         /// <summary>

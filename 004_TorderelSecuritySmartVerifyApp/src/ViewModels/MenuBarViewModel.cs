@@ -46,11 +46,11 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
                     viewModelNavigator.NavigateTo<ILoginViewModel>();
                 }
             });
-            ConfigurationCommand = commandFactory.Create(_ => viewModelNavigator.NavigateTo<IConfigurationViewModel>());
+            ConfigurationCommand = commandFactory.Create(_ => viewModelNavigator.NavigateTo<IConfigurationViewModel>().Show());
             LegalCommand = commandFactory.Create(_ => viewModelNavigator.NavigateTo<ILegalViewModel>());
             LogoutCommand = commandFactory.CreateAsync(_ => LogoutAsync(), _ => smartCardServiceAdapter.IsAuthenticated);
 
-            this.smartCardServiceAdapter.IsAuthenticatedChanged += (_, _) => OnPropertyChanged(nameof(UserName));
+            this.smartCardServiceAdapter.IsAuthenticatedChanged += OnSmartCardServiceAdapterIsAuthenticatedChanged;
         }
 
         /// <summary>
@@ -67,6 +67,11 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
         public ICommand LegalCommand { get; }
 
         public ICommand LogoutCommand { get; }
+
+        private void OnSmartCardServiceAdapterIsAuthenticatedChanged(object sender, bool isAuthenticated)
+        {
+            OnPropertyChanged(nameof(UserName));
+        }
 
         /// <summary>
         /// Signs out of the card, which shows the login screen, then revokes the held token.

@@ -50,7 +50,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
             OpenCommand = commandFactory.Create(parameter => viewModelNavigator.NavigateTo<IPaymentOrderViewModel>().Show((TransactionEntity)parameter));
 
             updateTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
-            updateTimer.Tick += async (_, _) => await UpdateTransactionsAsync().ConfigureAwait(true);
+            updateTimer.Tick += OnUpdateTimerTick;
 
             transactionsService.TransactionEntityAdded += OnTransactionsServiceTransactionEntityAdded;
             transactionsService.TransactionEntityRemoved += OnTransactionsServiceTransactionEntityRemoved;
@@ -89,6 +89,11 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
         private async void StartUpdates()
         {
             updateTimer.Start();
+            await UpdateTransactionsAsync().ConfigureAwait(true);
+        }
+
+        private async void OnUpdateTimerTick(object sender, EventArgs e)
+        {
             await UpdateTransactionsAsync().ConfigureAwait(true);
         }
 
