@@ -1,20 +1,25 @@
 /*
  * Tests of the App's view-model rules that run without WPF: the login's messages per error state
- * and its empty-PIN and PIN-pad rules, and the update notice's version comparison. The view models
- * get small fakes of their service interfaces; no WPF type is touched at runtime.
+ * and its empty-PIN and PIN-pad rules, the update notice's version comparison, the main window's
+ * screens on sign-in and sign-out, the logout and the configuration's save. The view models get
+ * small fakes of their service interfaces; no WPF type is touched at runtime.
  */
 using System.Diagnostics;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Input;
 using Microsoft.Extensions.Logging.Abstractions;
 using Torderel.Security.SmartVerify.App.ViewModels;
-using Torderel.Security.SmartVerify.App.ViewModels.Commands;
+using Torderel.Security.SmartVerify.App.ViewModels.Contract;
 using Torderel.Security.SmartVerify.Shared.Contract;
 using Torderel.Security.SmartVerify.Shared.Contract.Entities;
+using Torderel.Security.SmartVerify.Shared.Services;
 using Torderel.Security.SmartVerify.Shared.Services.TmsRestApiServiceDtos;
+using Torderel.Security.SmartVerify.SmartCard.Contract;
 using Torderel.Security.SmartVerify.Utilities;
 using Xunit;
+using static Torderel.Security.SmartVerify.Tests.SharedServicesTests;
+using static Torderel.Security.SmartVerify.Tests.TmsRestApiServiceTests;
+using static Torderel.Security.SmartVerify.Tests.TransactionViewModelTests;
 
 namespace Torderel.Security.SmartVerify.Tests;
 
@@ -87,11 +92,85 @@ public class AppViewModelTests
         Assert.False((await Load(new Version(current.Major + 1, 0), isEnabled: false)).IsVisible);
     }
 
-    private sealed class FakeCommandFactory : ICommandFactory
+    /// <summary>
+    /// Joins the main window's and the menu bar's view models as App.ConfigureServices does: the
+    /// real card adapter over a fake card service, and fakes for what cannot run here.
+    /// </summary>
+    private static (SmartCardServiceAdapter Adapter, FakeSmartCardService Card, FakeInteractionTimeoutService Timeout, FakeTokenService Token, FakeNavigator Navigator, MenuBarViewModel MenuBar) CreateMainScreens()
     {
-        public ICommand Create(Action<object> execute, Func<object, bool> canExecute = null) => null;
+        var (adapter, card, timeout, _) = CreateAdapter();
+        var (token, navigator, commandFactory, appSettings, userSettings) = (new FakeTokenService(), new FakeNavigator(), new FakeCommandFactory(), new FakeAppSettingsService(), new FakeUserSettingsService());
+        var updateNotification = new UpdateNotificationViewModel(NullLogger<UpdateNotificationViewModel>.Instance, new FakeUpdateNotificationService(), appSettings, commandFactory);
+        var menuBar = new MenuBarViewModel(NullLogger<MenuBarViewModel>.Instance, navigator, adapter, token, updateNotification, commandFactory);
+        var configuration = new ConfigurationViewModel(NullLogger<ConfigurationViewModel>.Instance, userSettings, new FakeHttpClientService(new FakeHandler(null)), appSettings, commandFactory);
+        _ = new MainViewModel(NullLogger<MainViewModel>.Instance, navigator, menuBar, adapter, token, userSettings, configuration, updateNotification, commandFactory);
+        return (adapter, card, timeout, token, navigator, menuBar);
+    }
 
-        public ICommand CreateAsync(Func<object, Task> execute, Func<object, bool> canExecute = null) => null;
+    [Fact]
+    public async Task Main_ShowsTheOverviewAfterSignIn_AndTheLoginScreenAfterCardRemovalOrInactivity()
+    {
+        var (adapter, card, timeout, token, navigator, _) = CreateMainScreens();
+        Assert.Equal(typeof(ILoginViewModel), navigator.Targets.Single());
+
+        await adapter.AuthenticateAsync(null, null);
+        Assert.Same(adapter.Certificate, token.Certificate);
+        Assert.Equal(typeof(IOverviewViewModel), navigator.Targets.Last());
+
+        card.Raise(SmartCardState.Removed);
+        Assert.Equal(typeof(ILoginViewModel), navigator.Targets.Last());
+
+        await adapter.AuthenticateAsync(null, null);
+        timeout.TimeOut();
+        Assert.Equal(new[] { typeof(ILoginViewModel), typeof(IOverviewViewModel), typeof(ILoginViewModel), typeof(IOverviewViewModel), typeof(ILoginViewModel) }, navigator.Targets);
+    }
+
+    [Fact]
+    public async Task Logout_EndsTheCardSession_RevokesTheToken_AndShowsTheLoginScreen()
+    {
+        var (adapter, _, _, token, navigator, menuBar) = CreateMainScreens();
+        await adapter.AuthenticateAsync(null, null);
+
+        await Run(menuBar.LogoutCommand);
+        Assert.False(adapter.IsAuthenticated);
+        Assert.Equal(1, token.Revokes);
+        Assert.Equal(typeof(ILoginViewModel), navigator.Targets.Last());
+    }
+
+    [Fact]
+    public async Task Configuration_KeepsEditsUntilSave_ThenWritesAndAppliesTheProxy_KeepingTheStoredPasswordForAnEmptyBox()
+    {
+        var (settings, http) = (new FakeUserSettingsService(), new FakeHttpClientService(new FakeHandler(null)));
+        settings.ProxySettings.UserPassword = "stored".ToSecureString();
+        var viewModel = new ConfigurationViewModel(NullLogger<ConfigurationViewModel>.Instance, settings, http, new FakeAppSettingsService(), new FakeCommandFactory());
+
+        void Edit(bool useProxy)
+        {
+            viewModel.Show();
+            (viewModel.UseProxy, viewModel.Hostname, viewModel.Port, viewModel.LogLevel) = (useProxy, "proxy.test", 3128, "Debug");
+        }
+
+        // Left without Save: the settings keep their values and the screen shows them again.
+        Edit(true);
+        viewModel.Show();
+        Assert.False(settings.ProxySettings.UseProxy);
+        Assert.Null(settings.ProxySettings.Hostname);
+        Assert.Empty(settings.LoggingSettings.LogLevel);
+        Assert.False(viewModel.UseProxy);
+        Assert.Equal(0, settings.SaveCalls);
+
+        Edit(true);
+        await viewModel.SaveAsync(new SecureString());
+        Assert.Equal((true, "proxy.test", 3128), (settings.ProxySettings.UseProxy, settings.ProxySettings.Hostname, settings.ProxySettings.Port));
+        Assert.Equal("Debug", settings.LoggingSettings.LogLevel["Default"]);
+        Assert.Equal(1, settings.SaveCalls);
+        Assert.Equal((ProxyMode.CustomProxy, "proxy.test", 3128), (http.Proxy.Mode, http.Proxy.Hostname, http.Proxy.Port));
+        Assert.Equal("stored", Read(http.Proxy.Password));
+
+        Edit(false);
+        await viewModel.SaveAsync("new".ToSecureString());
+        Assert.Equal(ProxyMode.SystemProxy, http.Proxy.Mode);
+        Assert.Equal("new", Read(settings.ProxySettings.UserPassword));
     }
 
     private sealed class FakeAppSettingsService : IAppSettingsService

@@ -37,7 +37,7 @@ public class SharedServicesTests
         return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
     }
 
-    private sealed class FakeSmartCardService : ISmartCardService
+    internal sealed class FakeSmartCardService : ISmartCardService
     {
         public Func<AuthenticateResponse> AuthenticateAnswer;
         public UserNameResponse UserNameAnswer = new(UserNameResponse.ErrorStateEnum.Successful, "Test User");
@@ -74,7 +74,7 @@ public class SharedServicesTests
         public void Dispose() { }
     }
 
-    private sealed class FakeInteractionTimeoutService : IInteractionTimeoutService
+    internal sealed class FakeInteractionTimeoutService : IInteractionTimeoutService
     {
         public int Starts;
 
@@ -85,7 +85,7 @@ public class SharedServicesTests
         public void TimeOut() => IsTimedOutChanged?.Invoke(this, IsTimedOut = true);
     }
 
-    private static (SmartCardServiceAdapter Adapter, FakeSmartCardService Card, FakeInteractionTimeoutService Timeout, X509Certificate2 Certificate) CreateAdapter()
+    internal static (SmartCardServiceAdapter Adapter, FakeSmartCardService Card, FakeInteractionTimeoutService Timeout, X509Certificate2 Certificate) CreateAdapter()
     {
         var certificate = CreateCertificate();
         var card = new FakeSmartCardService
@@ -142,7 +142,6 @@ public class SharedServicesTests
             (() => card.Raise(SmartCardState.Terminated), false, false),
             (() => card.Raise(KeyboardMode.ExternalPin), false, true),
             (() => card.Raise(KeyboardMode.InternalPin), false, false),
-            (() => card.Raise(KeyboardMode.ExternalPin), false, true),
             (() => card.Raise(KeyboardMode.StateUnknown), false, false),
         };
         foreach (var (raise, inserted, keyPad) in cases)

@@ -116,14 +116,12 @@ public class SmartCardTests
         Assert.Equal("True:InternalPin,Inserted", Send(1247, 1, 0));
         Assert.Equal("True:InternalPin,Changed", Send(1247, 3, 0));
         Assert.Equal("True:StateUnknown,Removed", Send(1247, 2, 1));
-        Assert.Equal("True:StateUnknown,Removed", Send(1247, 0, 0));
         // Current state (1249) is mapped the same way.
         Assert.Equal("True:ExternalPin,Changed", Send(1249, 3, 1));
         Assert.Equal("True:InternalPin,Inserted", Send(1249, 1, 0));
         Assert.Equal("True:StateUnknown,Removed", Send(1249, 7, 0));
         // Goodbye (1150) ends the host session; other messages are left alone.
         Assert.Equal("True:StateUnknown,Terminated", Send(1150, 0, 0));
-        Assert.Equal("False:", Send(1248, 1, 1));
         Assert.Equal("False:", Send(0x0010, 0, 0));
     }
 

@@ -38,15 +38,24 @@ public class TmsRestApiServiceTests
 
         public HttpClient HttpClient { get; }
 
-        public void SetProxy(ProxyMode proxyMode, bool bypassProxyOnLocal, string proxyHostname, int proxyPort, string proxyUserName, SecureString proxyUserPassword) { }
+        public (ProxyMode Mode, string Hostname, int Port, SecureString Password) Proxy { get; private set; }
+
+        public void SetProxy(ProxyMode proxyMode, bool bypassProxyOnLocal, string proxyHostname, int proxyPort, string proxyUserName, SecureString proxyUserPassword) =>
+            Proxy = (proxyMode, proxyHostname, proxyPort, proxyUserPassword);
     }
 
-    private sealed class FakeTokenService : IAuthenticationTokenService
+    internal sealed class FakeTokenService : IAuthenticationTokenService
     {
         public string Token { get; set; } = "token-1";
+        public X509Certificate2 Certificate { get; private set; }
+        public int Revokes { get; private set; }
         public Task<string> GetAccessTokenAsync() => Task.FromResult(Token);
-        public void SetCertificate(X509Certificate2 x509Certificate2) { }
-        public Task<bool> RevokeTokensAsync() => Task.FromResult(true);
+        public void SetCertificate(X509Certificate2 x509Certificate2) => Certificate = x509Certificate2;
+        public Task<bool> RevokeTokensAsync()
+        {
+            Revokes++;
+            return Task.FromResult(true);
+        }
     }
 
     internal static HttpResponseMessage Answer(HttpStatusCode status, string json) =>

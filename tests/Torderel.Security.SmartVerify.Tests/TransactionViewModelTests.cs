@@ -1,11 +1,13 @@
 /*
  * Tests of the transaction view models that run without WPF: the confirmation's confirm and
- * decline answers, and the EBICS screen's choice between a stored and a typed password. The view
- * models get small fakes of their service interfaces; no WPF type is touched at runtime.
+ * decline answers, the EBICS screen's choice between a stored and a typed password, and the
+ * payment order screen's return on expiry. The view models get small fakes of their service
+ * interfaces; no WPF type is touched at runtime.
  */
 using System.Collections.Concurrent;
 using System.Security;
 using System.Windows.Input;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Torderel.Security.SmartVerify.App.ViewModels;
 using Torderel.Security.SmartVerify.App.ViewModels.Commands;
@@ -25,13 +27,13 @@ public class TransactionViewModelTests
 {
     private static readonly TransactionValueEntity[] NoValues = Array.Empty<TransactionValueEntity>();
 
-    private static string Read(SecureString secureString)
+    internal static string Read(SecureString secureString)
     {
         using var chars = secureString.ToUnprotectedCharacters();
         return new string(chars.Values);
     }
 
-    private static Task Run(ICommand command) => ((FakeCommand)command).Execute(null);
+    internal static Task Run(ICommand command) => ((FakeCommand)command).Execute(null);
 
     [Fact]
     public async Task Confirmation_AnswersConfirmOrDecline_ThenShowsItsTextAndTheOverview_OrShowsTheError()
@@ -112,7 +114,33 @@ public class TransactionViewModelTests
         Assert.Equal("Declined.", main.TransitionText);
     }
 
-    private sealed class FakeCommand : ICommand
+    [Fact]
+    public void PaymentOrder_ExpiryOfTheShownTransaction_ShowsItsTimeoutTextAndTheOverview()
+    {
+        var (transactions, navigator, main) = (new FakeTransactionsService(), new FakeNavigator(), new FakeMainViewModel());
+        var services = new ServiceCollection()
+            .AddLogging()
+            .AddSingleton<ITransactionsService>(transactions)
+            .AddSingleton<IViewModelNavigator>(navigator)
+            .AddSingleton<IMainViewModel>(main)
+            .AddSingleton<ICommandFactory, FakeCommandFactory>()
+            .AddTransient<IConfirmationTransactionViewModel, ConfirmationTransactionViewModel>()
+            .AddSingleton<IPaymentOrderViewModel, PaymentOrderViewModel>()
+            .BuildServiceProvider();
+        var paymentOrder = services.GetRequiredService<IPaymentOrderViewModel>();
+        paymentOrder.Show(new ConfirmationTransactionEntity("t1", DateTime.UtcNow, "Title", "Description", "OK", "No", "Confirmed.", "Declined.", "Timed out.", NoValues, NoValues));
+        navigator.CurrentViewModel = paymentOrder;
+
+        transactions.Expire("t2");
+        Assert.Null(main.TransitionText);
+        Assert.Empty(navigator.Targets);
+
+        transactions.Expire("t1");
+        Assert.Equal("Timed out.", main.TransitionText);
+        Assert.Equal(typeof(IOverviewViewModel), navigator.Targets.Single());
+    }
+
+    internal sealed class FakeCommand : ICommand
     {
         public Func<object, Task> Execute { get; init; }
 
@@ -123,18 +151,18 @@ public class TransactionViewModelTests
         void ICommand.Execute(object parameter) => Execute(parameter);
     }
 
-    private sealed class FakeCommandFactory : ICommandFactory
+    internal sealed class FakeCommandFactory : ICommandFactory
     {
         public ICommand Create(Action<object> execute, Func<object, bool> canExecute = null) => null;
 
         public ICommand CreateAsync(Func<object, Task> execute, Func<object, bool> canExecute = null) => new FakeCommand { Execute = execute };
     }
 
-    private sealed class FakeNavigator : IViewModelNavigator
+    internal sealed class FakeNavigator : IViewModelNavigator
     {
         public List<Type> Targets { get; } = new();
 
-        public object CurrentViewModel => null;
+        public object CurrentViewModel { get; set; }
 
         public event EventHandler CurrentViewModelChanged { add { } remove { } }
 
@@ -145,7 +173,7 @@ public class TransactionViewModelTests
         }
     }
 
-    private sealed class FakeMainViewModel : IMainViewModel
+    internal sealed class FakeMainViewModel : IMainViewModel
     {
         public IMenuBarViewModel MenuBarViewModel => null;
 
@@ -168,7 +196,7 @@ public class TransactionViewModelTests
 
         public event EventHandler<string> TransactionEntityRemoved { add { } remove { } }
 
-        public event EventHandler<string> TransactionEntityExpired { add { } remove { } }
+        public event EventHandler<string> TransactionEntityExpired;
 
         public event EventHandler<string> TransactionEntityPosted { add { } remove { } }
 
@@ -179,6 +207,8 @@ public class TransactionViewModelTests
         }
 
         public Task<TmsApiError> UpdateTransactionsAsync() => Task.FromResult(Result);
+
+        public void Expire(string transactionId) => TransactionEntityExpired?.Invoke(this, transactionId);
     }
 
     /// <summary>
@@ -209,13 +239,13 @@ public class TransactionViewModelTests
         }
     }
 
-    private sealed class FakeUserSettingsService : IUserSettingsService
+    internal sealed class FakeUserSettingsService : IUserSettingsService
     {
         public int SaveCalls { get; private set; }
 
-        public SecureProxySettings ProxySettings => null;
+        public SecureProxySettings ProxySettings { get; } = new();
 
-        public LoggingSettings LoggingSettings => null;
+        public LoggingSettings LoggingSettings { get; } = new();
 
         public ConcurrentDictionary<string, SmartCard> SmartCards => null;
 

@@ -72,6 +72,17 @@ public class UtilitiesTests
     }
 
     [Fact]
+    public void Append_AddsTheCharactersAndLeavesTheAppendedStringAsItWas()
+    {
+        using var target = "ab".ToSecureString();
+        using var appended = "cé".ToSecureString();
+
+        Assert.Same(target, target.Append(appended));
+        Assert.Equal("abcé", Read(target));
+        Assert.Equal("cé", Read(appended));
+    }
+
+    [Fact]
     public void TracelessArray_ClampsCopiesAndWipesOnDispose()
     {
         var source = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 };
