@@ -1,6 +1,7 @@
 /*
- * Wraps an array together with a GCHandle allocated on it, so the array stays reachable until
- * Dispose zeroes every element and then frees the handle. The constructors either allocate a new
+ * Wraps an array together with a pinned GCHandle allocated on it, so the array stays reachable and
+ * is not moved by the garbage collector until Dispose zeroes every element and then frees the
+ * handle. The constructors either allocate a new
  * array, adopt a caller's array by reference, or adopt an array along with a handle allocated
  * elsewhere; in each case Dispose later frees the stored handle. All CopyFrom overloads funnel
  * into one Array.Copy from index 0 whose count is clamped to this array's size. Copying 10
@@ -57,9 +58,9 @@ public class TracelessArray<T> : IDisposable, IEnumerable<T>
         // Size 0 uses the shared empty array instance instead of allocating, and a negative size
         // throws from the array allocation.
         this.Values = size is 0 ? Array.Empty<T>() : new T[size];
-        // GCHandle.Alloc with no type argument creates a normal handle that keeps the array alive
-        // until Free is called.
-        this.pinnedHandle = GCHandle.Alloc(this.Values);
+        // The pinned handle keeps the array alive and in place, so no copy is left behind by a
+        // compacting collection, until Free is called.
+        this.pinnedHandle = GCHandle.Alloc(this.Values, GCHandleType.Pinned);
     }
 
     /// <summary>
@@ -71,7 +72,7 @@ public class TracelessArray<T> : IDisposable, IEnumerable<T>
         // The caller's array is stored by reference, not copied, so disposing this instance zeroes
         // the caller's array too.
         this.Values = values;
-        this.pinnedHandle = GCHandle.Alloc(this.Values);
+        this.pinnedHandle = GCHandle.Alloc(this.Values, GCHandleType.Pinned);
     }
 
     /// <summary>

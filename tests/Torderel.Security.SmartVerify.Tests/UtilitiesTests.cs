@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
 using Torderel.Security.SmartVerify.Utilities;
@@ -96,6 +98,11 @@ public class UtilitiesTests
 
         var adopted = new byte[] { 9, 9 };
         var wrapper = new TracelessArray<byte>(adopted);
+        foreach (var array in new[] { target, wrapper })
+        {
+            var handle = (GCHandle)typeof(TracelessArray<byte>).GetField("pinnedHandle", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(array)!;
+            Assert.Equal(Marshal.UnsafeAddrOfPinnedArrayElement(array.Values, 0), handle.AddrOfPinnedObject());
+        }
         wrapper.Dispose();
         wrapper.Dispose();
         target.Dispose();
