@@ -261,7 +261,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     {
                         logger.LogInformation("starting SiPaHost ...");
 
-                        Process process1 = new Process();
+                        using Process process1 = new Process();
                         process1.StartInfo.FileName = sipaHost;
                         process1.StartInfo.Arguments = "/startwithoutdaemon";
                         // The result of Start becomes the return value. The process is not waited
@@ -460,7 +460,8 @@ namespace Torderel.Security.SmartVerify.SmartCard
                         // Reads ProgKey from the 32-bit registry view. A missing key or value
                         // gives null and falls to the default below, and on other platforms the
                         // lookup is skipped.
-                        siPaCompactPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\TORDEREL Sipa compact")?.GetValue("ProgKey")?.ToString();
+                        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\TORDEREL Sipa compact");
+                        siPaCompactPath = key?.GetValue("ProgKey")?.ToString();
                     }
                 } catch{
                     // A registry access error also selects the default folder.

@@ -78,7 +78,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
             string sipaVersion = string.Empty;
             // OpenSubKey returns null for a missing key, which leaves the presence flag false, so
             // no value is read and the result is false.
-            RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\TORDEREL Sipa compact");
+            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\TORDEREL Sipa compact");
             if (key != null)
             {
                 try
@@ -103,8 +103,10 @@ namespace Torderel.Security.SmartVerify.SmartCard
             {
                 // Only digits and dots are kept before parsing, so any text around the number is
                 // dropped. For example, "V6.10" becomes "6.10", which parses as major 6, minor 10.
-                Version version = new(new string(sipaVersion.Where(x => x == '.' || char.IsDigit(x))
-                                                             .ToArray()));
+                // A value without a minor part or without digits does not parse and leaves version
+                // null, which is never greater than 6.8.
+                Version.TryParse(new string(sipaVersion.Where(x => x == '.' || char.IsDigit(x))
+                                                       .ToArray()), out Version? version);
                 Version version6d8 = new("6.8");
                 this.logger.LogInformation("{CheckIfSipaAvailableAndVersionCorrectInfo}: SiPa V.{version}", "CheckIfSipaAvailableAndVersionCorrect", version);
                 // The comparison is strictly greater and uses numeric components, not text. "6.8"
@@ -128,8 +130,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
         }
 
         /// <summary>
-        /// Finalizer path. It passes false, and Dispose(bool) only sets the disposed flag either
-        /// way.
+        /// Finalizer path. It passes false, so Dispose(bool) only sets the disposed flag.
         /// </summary>
         ~SmartCardService()
             => this.Dispose(false);
@@ -978,7 +979,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
         }
 
         /// <summary>
-        /// Marks the service as disposed.
+        /// Marks the service as disposed and detaches it from the host API's events.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -986,6 +987,11 @@ namespace Torderel.Security.SmartVerify.SmartCard
             // further.
             if (this.isDisposed)
                 return;
+            if (disposing)
+            {
+                this.siPaHostApi.SmartCardStateChanged -= this.SmartcardStateEventHandler;
+                this.siPaHostApi.KeyboardModeChanged -= this.KeyboardModeEventHandler;
+            }
             this.isDisposed = true;
         }
         #endregion  Dispose
