@@ -79,17 +79,18 @@ namespace Torderel.Security.SmartVerify.App
             base.OnStartup(e);
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             // Only the instance that owns the mutex started the host and may release the mutex.
             if (isMutexCreated)
             {
                 using (host)
                 {
-                    // Waits up to five seconds for hosted services to stop; the using block then
-                    // disposes the host. ConfigureAwait(true) keeps ReleaseMutex on the UI thread
-                    // that acquired the mutex, since a non-owning thread cannot release it.
-                    await host.StopAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(true);
+                    // Waits here, before the process ends, up to five seconds for hosted services
+                    // to stop; the using block then disposes the host. ReleaseMutex so stays on
+                    // the UI thread that acquired the mutex, since a non-owning thread cannot
+                    // release it.
+                    host.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
                 }
 
                 mutex?.ReleaseMutex();
@@ -124,7 +125,7 @@ namespace Torderel.Security.SmartVerify.App
 
                 if (!string.IsNullOrWhiteSpace(logFilePath))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(Environment.ExpandEnvironmentVariables(logFilePath)));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(Environment.ExpandEnvironmentVariables(logFilePath))));
                     loggingBuilder.AddFile(logSection);
                 }
             }
