@@ -125,7 +125,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 		{
 			if (disposing && !this.isDisposed)
 			{
-				// Only the Tick handler is detached; the timer itself is not stopped here.
+				this.expiredTimer.Stop();
 				this.expiredTimer.Tick -= this.OnExpiredTimerTick;
 				this.isDisposed = true;
 			}

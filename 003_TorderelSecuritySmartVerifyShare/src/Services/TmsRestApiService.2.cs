@@ -90,7 +90,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         // previously held transactions stay as they are.
         if (object.Equals(tmsApiError, TmsApiError.None))
         {
-          await this.UpdateTransactionsInternAsync(transactionIds).ConfigureAwait(true);
+          tmsApiError = await this.UpdateTransactionsInternAsync(transactionIds).ConfigureAwait(true);
         }
 
         result = tmsApiError;

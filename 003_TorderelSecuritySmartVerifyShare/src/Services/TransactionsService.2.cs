@@ -101,10 +101,13 @@ public class TransactionsService : ITransactionsService
 
     protected virtual void Dispose(bool disposing)
     {
-        // Only detaches the Tick handler; the flag turns repeated calls into no-ops.
+        // Stops the timer and detaches the handlers; the flag turns repeated calls into no-ops.
         if (disposing && !isDisposed)
         {
+            expiredTimer.Stop();
             expiredTimer.Tick -= OnExpiredTimerTick;
+            tmsRestApiService.TransactionAdded -= OnTmsRestApiServiceTransactionAdded;
+            tmsRestApiService.TransactionRemoved -= OnTmsRestApiServiceTransactionRemoved;
             isDisposed = true;
         }
     }
@@ -128,7 +131,7 @@ public class TransactionsService : ITransactionsService
     /// <summary>
     /// Runs encrypt, wrap, sign and post in order, each step only after the previous one returned a
     /// non-blank string. If encryption or signing gives a blank result, nothing is posted, an error
-    /// is logged and the initial None is returned.
+    /// is logged and NotSuccessful is returned.
     /// </summary>
     private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, SecureString result)
     {
@@ -163,11 +166,13 @@ public class TransactionsService : ITransactionsService
             else
             {
                 logger.LogError("Error - Sign the encrypted response was not successful.");
+                apiError = TmsApiError.NotSuccessful;
             }
         }
         else
         {
             logger.LogError("Error - Encrypt the response was not successful.");
+            apiError = TmsApiError.NotSuccessful;
         }
 
         return apiError;

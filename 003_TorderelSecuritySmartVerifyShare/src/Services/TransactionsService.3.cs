@@ -97,8 +97,8 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         }
 
         /// <summary>
-        /// Only the Tick handler is detached; the timer keeps running and the REST service events
-        /// stay subscribed. A second call does nothing.
+        /// Stops the timer and detaches the Tick handler and the REST service events. A second call
+        /// does nothing.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -106,7 +106,10 @@ namespace Torderel.Security.SmartVerify.Shared.Services
             {
                 if (!isDisposed)
                 {
+                    expiredTimer.Stop();
                     expiredTimer.Tick -= OnExpiredTimerTick;
+                    tmsRestApiService.TransactionAdded -= OnTmsRestApiServiceTransactionAdded;
+                    tmsRestApiService.TransactionRemoved -= OnTmsRestApiServiceTransactionRemoved;
                     isDisposed = true;
                 }
             }
@@ -135,8 +138,8 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 
         /// <summary>
         /// Encrypts the answer for the transaction's certificate, signs the encrypted answer with
-        /// its hash, then posts both. If encryption or signing gives an empty result, only an error
-        /// is logged and None is returned, so the caller sees success with nothing sent.
+        /// its hash, then posts both. If encryption or signing gives an empty result, an error is
+        /// logged and NotSuccessful is returned.
         /// </summary>
         private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, string result)
         {
@@ -164,11 +167,13 @@ namespace Torderel.Security.SmartVerify.Shared.Services
                 else
                 {
                     logger.LogError("Sign the encrypted response was not successful.");
+                    apiError = TmsApiError.NotSuccessful;
                 }
             }
             else
             {
                 logger.LogError("Encrypt the response was not successful.");
+                apiError = TmsApiError.NotSuccessful;
             }
 
             return apiError;

@@ -104,10 +104,13 @@ public class TransactionsService : ITransactionsService
 
     protected virtual void Dispose(bool disposing)
     {
-        // Only detaches the Tick handler; the flag turns repeated calls into no-ops.
+        // Stops the timer and detaches the handlers; the flag turns repeated calls into no-ops.
         if (disposing && !isDisposed)
         {
+            expiredTimer.Stop();
             expiredTimer.Tick -= OnExpiredTimerTick;
+            tmsRestApiService.TransactionAdded -= OnTmsRestApiServiceTransactionAdded;
+            tmsRestApiService.TransactionRemoved -= OnTmsRestApiServiceTransactionRemoved;
             isDisposed = true;
         }
     }
@@ -132,7 +135,7 @@ public class TransactionsService : ITransactionsService
     /// <summary>
     /// Encrypts, wraps, signs and posts, and each step runs only if the one before returned a
     /// non-blank string. When encryption or signing gives a blank result, nothing is sent, the
-    /// failure is logged and the initial TmsApiError.None is returned.
+    /// failure is logged and TmsApiError.NotSuccessful is returned.
     /// </summary>
     private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, SecureString result)
     {
@@ -168,11 +171,13 @@ public class TransactionsService : ITransactionsService
             else
             {
                 logger.LogError("Error - Sign the encrypted response was not successful.");
+                apiError = TmsApiError.NotSuccessful;
             }
         }
         else
         {
             logger.LogError("Error - Encrypt the response was not successful.");
+            apiError = TmsApiError.NotSuccessful;
         }
 
         return apiError;

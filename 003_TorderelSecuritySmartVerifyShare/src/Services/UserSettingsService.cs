@@ -57,9 +57,9 @@ namespace Torderel.Security.SmartVerify.Shared.Services
             {
                 await using var fs = File.OpenRead(fileName);
                 var settings = await JsonSerializer.DeserializeAsync<UserSettings>(fs, jsonSerializerOptions).ConfigureAwait(true);
-                // A file containing the JSON literal null deserializes to null, which replaces the
-                // defaults; the Load* calls below then dereference it and throw out of LoadAsync.
-                userSettings = settings;
+                // A file containing the JSON literal null deserializes to null and keeps the
+                // defaults.
+                userSettings = settings ?? userSettings;
                 logger.LogInformation("User settings loaded successfully");
             }
             catch (JsonException jex)
