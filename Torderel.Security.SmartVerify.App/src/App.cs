@@ -191,12 +191,12 @@ namespace Torderel.Security.SmartVerify.App
             }
         }
 
-        private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs dispatcherUnhandledException)
+        private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
             (host?.Services?.GetService<Microsoft.Extensions.Logging.ILogger<Application>>())
-                .LogCritical(dispatcherUnhandledException.Exception, dispatcherUnhandledException.Exception.Message);
+                .LogCritical(e.Exception, e.Exception.Message);
             // Left unhandled so WPF still terminates the app after the error is logged.
-            dispatcherUnhandledException.Handled = false;
+            e.Handled = false;
         }
     }
 }

@@ -86,7 +86,7 @@ public static partial class SecureStringExtensions
     /// <param name="secureString">The <see cref="SecureString" /> that should be read.</param>
     /// <returns>
     /// The same string value as that contained in the <see cref="SecureString" />,
-    /// but marshaled from the unmanaged block of memory allocated with <see cref="SecureStringMarshal.SecureStringToBSTR(SecureString)" />.
+    /// but marshaled from the unmanaged block of memory allocated with <see cref="System.Runtime.InteropServices.Marshal.SecureStringToBSTR(SecureString)" />.
     /// </returns>
     /// <remarks>
     /// This method retrieves the characters from unmanaged memory into a managed byte[].
