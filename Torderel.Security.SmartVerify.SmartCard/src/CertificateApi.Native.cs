@@ -39,7 +39,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
             public uint dwKeySpec;
         }
 
-        internal static class RCrypt32Dll
+        internal static class Crypt32
         {
             [DllImport("crypt32.dll", SetLastError = true)]
             [return: MarshalAs(UnmanagedType.Bool)]

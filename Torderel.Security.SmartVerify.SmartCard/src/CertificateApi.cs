@@ -45,7 +45,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
         /// </summary>
         internal static void GetCertificateContextProperty(IntPtr pCertContext, CertificateContextProperties dwPropId, IntPtr pvData, ref uint pcbData)
         {
-            if (!RCrypt32Dll.CertGetCertificateContextProperty(pCertContext, (uint)dwPropId, pvData, ref pcbData))
+            if (!Crypt32.CertGetCertificateContextProperty(pCertContext, (uint)dwPropId, pvData, ref pcbData))
             {
                 throw new CryptographicException(Marshal.GetLastWin32Error());
             }
@@ -53,32 +53,32 @@ namespace Torderel.Security.SmartVerify.SmartCard
 
         internal static KeyProviderInfo GetKeyProviderInfo(X509Certificate2 certificate)
         {
-            CRYPT_KEY_PROV_INFO c = GetKeyProviderInfo(certificate.Handle);
+            CRYPT_KEY_PROV_INFO keyProvInfo = GetKeyProviderInfo(certificate.Handle);
             // Casting the unsigned dwKeySpec through int keeps any raw value, defined or not, for
             // the checks below.
-            KeyNumber kn = (KeyNumber)(int)c.dwKeySpec;
-            if (kn == KeyNumber.Unknown)
+            KeyNumber keySpec = (KeyNumber)(int)keyProvInfo.dwKeySpec;
+            if (keySpec == KeyNumber.Unknown)
             {
                 return new KeyProviderInfo
                 {
-                    KeyContainerName = c.pwszContainerName,
-                    ProviderName = c.pwszProvName,
-                    ProviderType = c.dwProvType,
+                    KeyContainerName = keyProvInfo.pwszContainerName,
+                    ProviderName = keyProvInfo.pwszProvName,
+                    ProviderType = keyProvInfo.dwProvType,
                     KeySpec = KeyNumber.Unknown
                 };
             }
             // Any other raw key spec that is not a named KeyNumber member is rejected with a plain
             // Exception.
-            if (!Enum.IsDefined(typeof(KeyNumber), kn))
+            if (!Enum.IsDefined(typeof(KeyNumber), keySpec))
             {
-                throw new Exception("invalid KeySpec: " + c.dwKeySpec.ToString());
+                throw new Exception("invalid KeySpec: " + keyProvInfo.dwKeySpec.ToString());
             }
             return new KeyProviderInfo
             {
-                KeyContainerName = c.pwszContainerName,
-                ProviderName = c.pwszProvName,
-                ProviderType = c.dwProvType,
-                KeySpec = kn
+                KeyContainerName = keyProvInfo.pwszContainerName,
+                ProviderName = keyProvInfo.pwszProvName,
+                ProviderType = keyProvInfo.dwProvType,
+                KeySpec = keySpec
             };
         }
 
@@ -88,17 +88,17 @@ namespace Torderel.Security.SmartVerify.SmartCard
         /// </summary>
         internal static string GetKeyContainerName(X509Certificate2 certificate)
         {
-            CRYPT_KEY_PROV_INFO c = GetKeyProviderInfo(certificate.Handle);
-            KeyNumber kn = (KeyNumber)(int)c.dwKeySpec;
-            if (!Enum.IsDefined(typeof(KeyNumber), kn))
+            CRYPT_KEY_PROV_INFO keyProvInfo = GetKeyProviderInfo(certificate.Handle);
+            KeyNumber keySpec = (KeyNumber)(int)keyProvInfo.dwKeySpec;
+            if (!Enum.IsDefined(typeof(KeyNumber), keySpec))
             {
-                throw new Exception("invalid KeySpec: " + c.dwKeySpec.ToString());
+                throw new Exception("invalid KeySpec: " + keyProvInfo.dwKeySpec.ToString());
             }
-            if (c.pwszContainerName == null)
+            if (keyProvInfo.pwszContainerName == null)
             {
                 throw new NullReferenceException("invalid ContainerName");
             }
-            return c.pwszContainerName;
+            return keyProvInfo.pwszContainerName;
         }
 
         /// <summary>
@@ -217,7 +217,6 @@ namespace Torderel.Security.SmartVerify.SmartCard
         /// </summary>
         internal bool CompareUserIdInsideAKeyContainerNameForTwoCertificates(X509Certificate2 authCert, X509Certificate2 cryptCert)
         {
-            var retVal = false;
             var authKeyContainerName = GetKeyContainerName(authCert);
             var cryptKeyContainerName = GetKeyContainerName(cryptCert);
             var authKeyContainerNameArray = authKeyContainerName.Split(';');
@@ -231,7 +230,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 return true;
             }
 
-            return retVal;
+            return false;
         }
 
         /// <summary>

@@ -176,13 +176,13 @@ namespace Torderel.Security.SmartVerify.SmartCard
             // validOnly true keeps only certificates whose chain validates; the find matches the
             // DigitalSignature usage, and CheckKeyContainerName below then demands exactly that
             // usage.
-            var certsKeyUsageFilterd = this.certCollectionCurrentUserStore.Find(X509FindType.FindByKeyUsage, "DigitalSignature", true);
+            var certsKeyUsageFiltered = this.certCollectionCurrentUserStore.Find(X509FindType.FindByKeyUsage, "DigitalSignature", true);
             var certsCollection = new X509Certificate2Collection();
             var issuer = "O=TORDEREL eG, C=DE";
 
             using (var certificateApi = new CertificateApi(this.logger))
             {
-                foreach (var cert in certsKeyUsageFilterd)
+                foreach (var cert in certsKeyUsageFiltered)
                 {
                     // A substring test on the issuer's distinguished name, so the fixed string may
                     // sit anywhere in it.
@@ -203,7 +203,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
         {
             // The find matches these two usage bits and CheckKeyContainerName below requires
             // exactly them, as in the sign-in search.
-            var certsKeyUsageFilterd = this.certCollectionCurrentUserStore.Find(X509FindType.FindByKeyUsage, (int)X509KeyUsageFlags.KeyEncipherment | (int)X509KeyUsageFlags.DataEncipherment, true);
+            var certsKeyUsageFiltered = this.certCollectionCurrentUserStore.Find(X509FindType.FindByKeyUsage, (int)X509KeyUsageFlags.KeyEncipherment | (int)X509KeyUsageFlags.DataEncipherment, true);
             var certsCollection = new X509Certificate2Collection();
             var issuerName = string.Empty;
             var issuer = "O=TORDEREL eG, C=DE";
@@ -218,7 +218,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
 
             using (var certificateApi = new CertificateApi(this.logger))
             {
-                foreach (var cert in certsKeyUsageFilterd)
+                foreach (var cert in certsKeyUsageFiltered)
                 {
                     var certIssuer = cert.Issuer;
                     var certIssuerName = cert.IssuerName.Format(false);

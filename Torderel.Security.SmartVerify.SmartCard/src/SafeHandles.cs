@@ -82,12 +82,12 @@ namespace Torderel.Security.SmartVerify.SmartCard
     }
 
     /// <summary>
-    /// Byte wrapper category to handle pinnable, unicode byte structures automatically.
+    /// Byte wrapper class to handle pinnable, unicode byte structures automatically.
     /// </summary>
-    internal class SafeUnicodeByteArray : System.IDisposable
+    internal class SafeUnicodeByteArray : IDisposable
     {
         private bool _disposed;
-        private System.Runtime.InteropServices.GCHandle handle;
+        private GCHandle handle;
         private byte[] internalArray;
 
         public SafeUnicodeByteArray(int length)
@@ -97,7 +97,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
             this.internalArray = new byte[length * 2 + 2];
             // Pinned so the buffer's address stays fixed for native code until Dispose frees the
             // handle.
-            this.handle = System.Runtime.InteropServices.GCHandle.Alloc(internalArray, System.Runtime.InteropServices.GCHandleType.Pinned);
+            this.handle = GCHandle.Alloc(internalArray, GCHandleType.Pinned);
         }
 
         ~SafeUnicodeByteArray()
@@ -113,7 +113,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
         public void Dispose()
         {
             Dispose(true);
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)

@@ -196,7 +196,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     {
                         // Thrown only to reach the catch below, which turns it into a false
                         // result.
-                        throw new System.IO.FileNotFoundException("dll {0} not found!", SipaDllFullPath);
+                        throw new FileNotFoundException("dll {0} not found!", SipaDllFullPath);
                     }
                 }
             }
@@ -261,12 +261,12 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     {
                         logger.LogInformation("starting SiPaHost ...");
 
-                        using Process process1 = new Process();
-                        process1.StartInfo.FileName = sipaHost;
-                        process1.StartInfo.Arguments = "/startwithoutdaemon";
+                        using Process hostProcess = new Process();
+                        hostProcess.StartInfo.FileName = sipaHost;
+                        hostProcess.StartInfo.Arguments = "/startwithoutdaemon";
                         // The result of Start becomes the return value. The process is not waited
                         // on, so the host may still be starting when this method returns.
-                        returnValue = process1.Start();
+                        returnValue = hostProcess.Start();
                     }
                     else
                     {
@@ -428,7 +428,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 filterStruct.info = NativeMethods.MessageFilterInfo.None;
                 if (NativeMethods.ChangeWindowMessageFilterEx(wndHandle, SiPaHostApi.WmSipaTimeToSayGoodbye, NativeMethods.ChangeWindowMessageFilterExAction.Allow, ref filterStruct))
                 {
-                    for (uint msg = 0; msg <= (uint)(CWm_SiPa_Last - CWm_SiPa_First); ++msg)
+                    for (uint msg = 0; msg <= CWm_SiPa_Last - CWm_SiPa_First; ++msg)
                     {
                         // Stops at the first message the filter rejects, leaving the later ones
                         // blocked.

@@ -133,23 +133,16 @@ namespace Torderel.Security.SmartVerify.SmartCard
             // Returns a DER-encoded SignedCms that embeds the content, since detached is false. It
             // carries one signature made with the certificate's private key, with the signer
             // identified by issuer and serial number.
-            byte[]? returnValue = null;
-
             var cmsSigner = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certificate);
             cmsSigner.Certificate = certificate;
             // The digest algorithm is fixed by this OID, whatever the certificate.
             cmsSigner.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.3");
 
             var signedCms = new SignedCms(new ContentInfo(content), false);
-            if (signedCms != null)
-            {
-                // With silent set to false, the platform may show a PIN or consent prompt for a
-                // card key instead of failing.
-                signedCms.ComputeSignature(cmsSigner, false);
-                returnValue = signedCms.Encode();
-            }
-
-            return returnValue;
+            // With silent set to false, the platform may show a PIN or consent prompt for a card
+            // key instead of failing.
+            signedCms.ComputeSignature(cmsSigner, false);
+            return signedCms.Encode();
         }
 
         public void VerifyCms(byte[] signatureResult)
@@ -158,12 +151,8 @@ namespace Torderel.Security.SmartVerify.SmartCard
             // certificate chain. Since nothing is returned, a failed check surfaces only as an
             // exception.
             var signedCms = new SignedCms();
-
-            if (signedCms != null)
-            {
-                signedCms.Decode(signatureResult);
-                signedCms.CheckSignature(true);
-            }
+            signedCms.Decode(signatureResult);
+            signedCms.CheckSignature(true);
         }
 
         /// <summary>
@@ -189,7 +178,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     using (RSA? rsaKey = CertificateApi.GetRSA(authCert, SilentMode.On))
                     using (RSA? rsaKeyMan = CertificateApi.GetRSA(authCert, SilentMode.Off))
                     {
-                        var csppara = CertificateApi.GetCspParameters(keyProviderInformation, SilentMode.On);
+                        var cspParameters = CertificateApi.GetCspParameters(keyProviderInformation, SilentMode.On);
                         byte[] signedData = new byte[0];
 
                         if ((rsaKey != null) || (rsaKeyMan != null))
@@ -199,9 +188,9 @@ namespace Torderel.Security.SmartVerify.SmartCard
                             // Without a PIN, the key obtained with SilentMode.Off signs.
                             if (pin != null)
                             {
-                                csppara.KeyPassword = pin;
+                                cspParameters.KeyPassword = pin;
 
-                                using (var rsaPassword = new RSACryptoServiceProvider(csppara))
+                                using (var rsaPassword = new RSACryptoServiceProvider(cspParameters))
                                 {
                                     signedData = rsaPassword.SignData(dataForAuthentication, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
                                 }
@@ -232,16 +221,16 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     using (RSA? rsaKey = CertificateApi.GetRSA(authCert, SilentMode.On))
                     using (RSA? rsaKeyMan = CertificateApi.GetRSA(authCert, SilentMode.Off))
                     {
-                        var csppara = CertificateApi.GetCspParameters(keyProviderInformation, SilentMode.On);
+                        var cspParameters = CertificateApi.GetCspParameters(keyProviderInformation, SilentMode.On);
                         byte[] signedData = new byte[0];
 
                         if ((rsaKey != null) || (rsaKeyMan != null))
                         {
                             if (pin != null)
                             {
-                                csppara.KeyPassword = pin;
+                                cspParameters.KeyPassword = pin;
 
-                                using (var rsaPassword = new RSACryptoServiceProvider(csppara))
+                                using (var rsaPassword = new RSACryptoServiceProvider(cspParameters))
                                 {
                                     signedData = rsaPassword.SignData(dataForAuthentication, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
                                 }

@@ -274,7 +274,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 // Only the length is logged, never the characters.
                 this.logger.LogInformation("{EncryptPasswordInfo}: Parameter password.Length = {PasswordLength}", "EncryptPassword", password.Length);
 
-                using TracelessArray<byte> decryptedPassword = password.ToUnprotectedBytesUtf8Decoded();
+                using TracelessArray<byte> plainPassword = password.ToUnprotectedBytesUtf8Decoded();
 
                 X509Certificate2? ownCertificate;
 
@@ -420,19 +420,19 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     // that differs only in case or spacing matches neither branch. Any other
                     // provider leaves the OID null.
                     KeyProviderInfo keyProviderInfo = CertificateApi.GetKeyProviderInfo(ownCertificate); // ownCertificate is not null otherwise exception is thrown
-                    Oid? aesCbc128Oid = null;
+                    Oid? contentEncryptionOid = null;
                     if (string.CompareOrdinal(keyProviderInfo.ProviderName, "Microsoft Base Smart Card Crypto Provider") == 0)
                     {
-                        aesCbc128Oid = new Oid("2.16.840.1.101.3.4.1.42", null);
+                        contentEncryptionOid = new Oid("2.16.840.1.101.3.4.1.42", null);
                     }
                     else if (string.CompareOrdinal(keyProviderInfo.ProviderName, "Torderel CSP") == 0)
                     {
-                        aesCbc128Oid = new Oid("1.2.840.113549.3.7", null);
+                        contentEncryptionOid = new Oid("1.2.840.113549.3.7", null);
                     }
 
                     // Only the partner certificate is passed as recipient. ownCertificate took
                     // part only in the user ID comparison and the OID choice.
-                    cms = smartCardOperations.EncryptCms(decryptedPassword, partnerCertificate, aesCbc128Oid);
+                    cms = smartCardOperations.EncryptCms(plainPassword, partnerCertificate, contentEncryptionOid);
                     encryptPasswordResponse = new EncryptPasswordResponse(EncryptPasswordResponse.ErrorStateEnum.Successful, cms);
                     this.logger.LogInformation("{EncryptPasswordInfo}: {encryptPasswordResponse}", "EncryptPassword", encryptPasswordResponse);
                 }
@@ -567,8 +567,8 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 // get my auth certificate from card
                 try
                 {
-                    using var log = new CertificateSelector(this.logger);
-                    CertResponse authCert = log.SelectAuthCert();
+                    using var certificateSelector = new CertificateSelector(this.logger);
+                    CertResponse authCert = certificateSelector.SelectAuthCert();
                     this.logger.LogInformation("{EncryptInfo}: authCert CertResponse (for oidToUse) = {authCert}", "Encrypt", authCert);
                     // Unlike EncryptPassword, every selection failure here is reported as
                     // EncryptionError with an empty string. That includes multiple or missing
@@ -604,39 +604,39 @@ namespace Torderel.Security.SmartVerify.SmartCard
 
             // Declared outside the try so the catch can put it into the Exception response. It is
             // still empty unless the failure came after the Base64 conversion.
-            string base64EText = string.Empty;
+            string base64EncryptedText = string.Empty;
             try
             {
                 using var smartCardOperations = new SmartCardOperations(this.logger);
                 // Same provider-based OID choice as in EncryptPassword; an unknown provider leaves
                 // it null.
                 KeyProviderInfo keyProviderInfo = CertificateApi.GetKeyProviderInfo(ownCertificate); // ownCertificate is not null otherwise exception is thrown
-                Oid? aesCbc128Oid = null;
+                Oid? contentEncryptionOid = null;
                 if (string.CompareOrdinal(keyProviderInfo.ProviderName, "Microsoft Base Smart Card Crypto Provider") == 0)
                 {
-                    aesCbc128Oid = new Oid("2.16.840.1.101.3.4.1.42", null);
+                    contentEncryptionOid = new Oid("2.16.840.1.101.3.4.1.42", null);
                 }
                 else if (string.CompareOrdinal(keyProviderInfo.ProviderName, "Torderel CSP") == 0)
                 {
-                    aesCbc128Oid = new Oid("1.2.840.113549.3.7", null);
+                    contentEncryptionOid = new Oid("1.2.840.113549.3.7", null);
                 }
 
                 // pubCertificate, not a card certificate, is the recipient of the envelope.
-                byte[] eText = smartCardOperations.EncryptCms(plainText, pubCertificate, aesCbc128Oid);
-                string textAsHexString = eText.ToHexString();
+                byte[] encryptedText = smartCardOperations.EncryptCms(plainText, pubCertificate, contentEncryptionOid);
+                string textAsHexString = encryptedText.ToHexString();
                 this.logger.LogInformation("Encrypt: encryptedText as ByteArray = " + textAsHexString, textAsHexString);
-                base64EText = Convert.ToBase64String(eText);
+                base64EncryptedText = Convert.ToBase64String(encryptedText);
                 // Zeroes the raw encrypted bytes once the Base64 copy exists.
-                Array.Clear(eText, 0, eText.Length);
-                this.logger.LogInformation("Encrypt: encryptedText as Base64 = " + base64EText, base64EText);
-                encryptResponse = new EncryptResponse(EncryptResponse.ErrorStateEnum.Successful, base64EText);
+                Array.Clear(encryptedText, 0, encryptedText.Length);
+                this.logger.LogInformation("Encrypt: encryptedText as Base64 = " + base64EncryptedText, base64EncryptedText);
+                encryptResponse = new EncryptResponse(EncryptResponse.ErrorStateEnum.Successful, base64EncryptedText);
                 this.logger.LogInformation("{EncryptInfo}: {encryptResponse}", "Encrypt", encryptResponse);
             }
             catch (Exception e)
             {
                 // Errors in the encryption stage give Exception here, whereas selection errors
                 // above give EncryptionError.
-                encryptResponse = new EncryptResponse(EncryptResponse.ErrorStateEnum.Exception, base64EText, e);
+                encryptResponse = new EncryptResponse(EncryptResponse.ErrorStateEnum.Exception, base64EncryptedText, e);
                 this.logger.LogInformation("{EncryptInfo}: {encryptResponse}", "Encrypt", encryptResponse);
                 return encryptResponse;
             }
@@ -677,10 +677,10 @@ namespace Torderel.Security.SmartVerify.SmartCard
             // card certificate that passes the key container check is used.
             this.logger.LogInformation("Sign: Start ");
             SignResponse signResponse;
-            string encryptedDataB64 = string.Empty;
+            string signedDataB64 = string.Empty;
             // Never filled in, so every selection failure response carries this empty string as
             // its payload.
-            string multipleCerts = string.Empty;
+            string emptyPayload = string.Empty;
 
             // A null dataToSign is only logged here and then passed on to SignCms unchanged.
             if (dataToSign == null)
@@ -703,8 +703,8 @@ namespace Torderel.Security.SmartVerify.SmartCard
             {
                 try
                 {
-                    using var log = new CertificateSelector(this.logger);
-                    CertResponse authCert = log.SelectAuthCert();
+                    using var certificateSelector = new CertificateSelector(this.logger);
+                    CertResponse authCert = certificateSelector.SelectAuthCert();
                     this.logger.LogInformation("{SignInfo}: authCert CertResponse = {authCert}", "Sign", authCert);
                     if (authCert.ErrorState == CertResponse.ErrorStateEnum.Successful)
                     {
@@ -715,7 +715,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                         }
                         else
                         {
-                            signResponse = new SignResponse(SignResponse.ErrorStateEnum.WrongKeyContainerName, multipleCerts);
+                            signResponse = new SignResponse(SignResponse.ErrorStateEnum.WrongKeyContainerName, emptyPayload);
                             this.logger.LogInformation("{SignInfo}: {signResponse}", "Sign", signResponse);
                             return signResponse;
                         }
@@ -727,19 +727,19 @@ namespace Torderel.Security.SmartVerify.SmartCard
                         // state.
                         if (authCert.ErrorState == CertResponse.ErrorStateEnum.NoCertificate)
                         {
-                            signResponse = new SignResponse(SignResponse.ErrorStateEnum.NoAuthenticationCertificate, multipleCerts);
+                            signResponse = new SignResponse(SignResponse.ErrorStateEnum.NoAuthenticationCertificate, emptyPayload);
                             this.logger.LogInformation("{SignInfo}: {signResponse}", "Sign", signResponse);
                             return signResponse;
                         }
                         else if (authCert.ErrorState == CertResponse.ErrorStateEnum.MultipleCertificates)
                         {
-                            signResponse = new SignResponse(SignResponse.ErrorStateEnum.MultipleAuthenticationCertificates, multipleCerts);
+                            signResponse = new SignResponse(SignResponse.ErrorStateEnum.MultipleAuthenticationCertificates, emptyPayload);
                             this.logger.LogInformation("{SignInfo}: {signResponse}", "Sign", signResponse);
                             return signResponse;
                         }
                         else
                         {
-                            signResponse = new SignResponse(SignResponse.ErrorStateEnum.NoAuthenticationCertificate, multipleCerts);
+                            signResponse = new SignResponse(SignResponse.ErrorStateEnum.NoAuthenticationCertificate, emptyPayload);
                             this.logger.LogInformation("{SignInfo}: {signResponse}", "Sign", signResponse);
                             return signResponse;
                         }
@@ -747,7 +747,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 }
                 catch (Exception e)
                 {
-                    signResponse = new SignResponse(SignResponse.ErrorStateEnum.Exception, multipleCerts, e);
+                    signResponse = new SignResponse(SignResponse.ErrorStateEnum.Exception, emptyPayload, e);
                     this.logger.LogInformation("{SignInfo}: {signResponse}", "Sign", signResponse);
                     return signResponse;
                 }
@@ -759,19 +759,19 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 // authCertificate is set on this path, because every branch that leaves it unset
                 // has already returned.
                 byte[] signedDataBytes = smartCardOperations.SignCms(dataToSign, authCertificate);
-                encryptedDataB64 = Convert.ToBase64String(signedDataBytes);
+                signedDataB64 = Convert.ToBase64String(signedDataBytes);
                 // Clears the raw signed bytes once the Base64 copy is made.
                 Array.Clear(signedDataBytes, 0, signedDataBytes.Length);
-                signResponse = new SignResponse(SignResponse.ErrorStateEnum.Successful, encryptedDataB64);
+                signResponse = new SignResponse(SignResponse.ErrorStateEnum.Successful, signedDataB64);
                 // Reset after the response is built, so the local no longer holds the payload. If
                 // a failure comes after the Base64 conversion, the SigningError response still
                 // carries the value.
-                encryptedDataB64 = string.Empty;
+                signedDataB64 = string.Empty;
                 this.logger.LogInformation("{SignInfo}: {signResponse}", "Sign", signResponse);
             }
             catch (Exception e)
             {
-                signResponse = new SignResponse(SignResponse.ErrorStateEnum.SigningError, encryptedDataB64, e);
+                signResponse = new SignResponse(SignResponse.ErrorStateEnum.SigningError, signedDataB64, e);
                 this.logger.LogInformation("{SignInfo}: {signResponse}", "Sign", signResponse);
                 return signResponse;
             }
