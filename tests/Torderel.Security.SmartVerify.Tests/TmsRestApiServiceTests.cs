@@ -109,7 +109,7 @@ public class TmsRestApiServiceTests
         Assert.Equal("Bearer", handler.Requests[0].Request.Headers.Authorization!.Scheme);
         Assert.Equal("token-1", handler.Requests[0].Request.Headers.Authorization!.Parameter);
         var expectedHash = Convert.ToHexString(SHA512.HashData(Encoding.UTF8.GetBytes(TransactionJson("a")))).ToLowerInvariant();
-        Assert.Equal(expectedHash, service.Transactions["a"].rawData);
+        Assert.Equal(expectedHash, service.Transactions["a"].transactionHash);
 
         events.Clear();
         server.Ids = new[] { "b", "c" };

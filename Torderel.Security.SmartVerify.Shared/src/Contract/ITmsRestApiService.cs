@@ -17,7 +17,7 @@ namespace Torderel.Security.SmartVerify.Shared.Contract
         Task<TmsApiError> PostValidateTransactionAsync(string transactionId,
                                                        ClientResponse clientResponse);
 
-        IDictionary<string, (Transaction transaction, string rawData)> Transactions { get; }
+        IDictionary<string, (Transaction transaction, string transactionHash)> Transactions { get; }
 
         /// <summary>
         /// Raised with the id and Transaction of each added entry, while TransactionRemoved passes

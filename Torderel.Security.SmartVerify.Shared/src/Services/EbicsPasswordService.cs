@@ -120,21 +120,21 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 		{
 			// Entries are keyed by card serial number, so the same EBICS ID can hold a different
 			// encrypted password on each card.
-			if (this.userSettingsService.SmartCards.TryGetValue(smartCardId, out SmartCard value))
+			if (this.userSettingsService.SmartCards.TryGetValue(smartCardId, out SmartCard smartCard))
 			{
 				// Smart card exists.
-				var passwordData = value.Passwords.EbicsPasswords.FirstOrDefault(x => object.Equals(x.EbicsId, ebicsId));
+				var ebicsPassword = smartCard.Passwords.EbicsPasswords.FirstOrDefault(x => object.Equals(x.EbicsId, ebicsId));
 				// An existing entry only gets its encrypted password replaced; the stored EBICS
 				// name stays as first saved.
-				if (passwordData != null)
+				if (ebicsPassword != null)
 				{
 					// Update entry.
-					passwordData.EncryptedPassword = encryptedPassword;
+					ebicsPassword.EncryptedPassword = encryptedPassword;
 				}
 				else
 				{
 					// Add new entry.
-					value.Passwords.EbicsPasswords.Add(CreateEbicsPassword(ebicsId, ebicsName, encryptedPassword));
+					smartCard.Passwords.EbicsPasswords.Add(CreateEbicsPassword(ebicsId, ebicsName, encryptedPassword));
 				}
 			}
 			else
@@ -147,7 +147,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 							SerialNumber = smartCardId,
 							Passwords = new Passwords
 							{
-								EbicsPasswords = new System.Collections.Generic.List<EbicsPassword>()
+								EbicsPasswords = new List<EbicsPassword>()
 								{
 									CreateEbicsPassword(ebicsId, ebicsName, encryptedPassword),
 								},
@@ -178,14 +178,14 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 
 			// With no card serial number, nothing is looked up and an empty string is returned,
 			// the same as for an unknown ID.
-			if (!string.IsNullOrWhiteSpace(smartCardId) && this.userSettingsService.SmartCards.TryGetValue(smartCardId, out SmartCard value))
+			if (!string.IsNullOrWhiteSpace(smartCardId) && this.userSettingsService.SmartCards.TryGetValue(smartCardId, out SmartCard smartCard))
 			{
 				// The password exists in persistence.
-				var passwordData = value.Passwords.EbicsPasswords.FirstOrDefault(x => object.Equals(x.EbicsId, ebicsId));
-				if (passwordData != null)
+				var ebicsPassword = smartCard.Passwords.EbicsPasswords.FirstOrDefault(x => object.Equals(x.EbicsId, ebicsId));
+				if (ebicsPassword != null)
 				{
 					// Take the encrypted password.
-					encryptedPassword = passwordData.EncryptedPassword;
+					encryptedPassword = ebicsPassword.EncryptedPassword;
 				}
 			}
 

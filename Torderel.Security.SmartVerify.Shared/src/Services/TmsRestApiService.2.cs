@@ -227,9 +227,9 @@ namespace Torderel.Security.SmartVerify.Shared.Services
     /// </summary>
     /// <param name="transactionId">The transaction identifier.</param>
     /// <returns>The <see cref="Transaction" />.</returns>
-    private async Task<(Transaction transaction, string transactionSum)> GetTransactionAndRawDataByIdAsync(string transactionId)
+    private async Task<(Transaction transaction, string transactionSum)> GetTransactionAndHashByIdAsync(string transactionId)
     {
-      this.logger.LogDebug("Begin: {0}", nameof(this.GetTransactionAndRawDataByIdAsync));
+      this.logger.LogDebug("Begin: {0}", nameof(this.GetTransactionAndHashByIdAsync));
 
       (Transaction transaction, string transactionSum) result = default;
 
@@ -250,7 +250,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
       // reformatted or reordered by the server gets a different sum even if its fields are equal.
       result.transactionSum = memoryStream.ToSha512HexString();
 
-      this.logger.LogDebug("End: {0}", nameof(this.GetTransactionAndRawDataByIdAsync));
+      this.logger.LogDebug("End: {0}", nameof(this.GetTransactionAndHashByIdAsync));
       return result;
     }
 
@@ -284,7 +284,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         // the one from the last failing id.
         try
         {
-          var (transaction, transactionSum) = await this.GetTransactionAndRawDataByIdAsync(transactionId).ConfigureAwait(true);
+          var (transaction, transactionSum) = await this.GetTransactionAndHashByIdAsync(transactionId).ConfigureAwait(true);
           // TryAdd returns false if the id was added meanwhile, and then no event is raised.
           if (this.Transactions.TryAdd(transactionId, (transaction, transactionSum)))
           {

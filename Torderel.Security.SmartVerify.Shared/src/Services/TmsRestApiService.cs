@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -34,10 +33,10 @@ namespace Torderel.Security.SmartVerify.Shared.Services
     /// <example>
     /// 
     /// <para>
-    /// One way is to implement or extend the TmsRestApiService class and call SetupHttpClient, UpdateTransactionsAsync 
+    /// One way is to implement or extend the TmsRestApiService class and call UpdateTransactionsAsync 
     /// and PostValidateTransactionAsync in it. Works ok, but for testing purpose all methods must be marked as virtual. 
     /// </para>
-    /// Better approach to consider is to use the library as is and implement and use HttpMessageHandler and 
+    /// Better approach to consider is to use the library as is and implement and use HttpMessageHandler
     /// and HttpMessageInvoker classes also. They can be replaced by any stub that is also derived from both classes. 
     /// Please check the documentation for more details.
     /// </example>
@@ -101,9 +100,9 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         #region PROPERTIES
         /// <summary>
         /// Contains all current transactions (keys) and
-        /// transactions with raw data (key and value) in a ConcurrentDictionary.
+        /// transactions with their hash (key and value) in a ConcurrentDictionary.
         /// </summary>
-        public IDictionary<string, (Transaction transaction, string rawData)> Transactions { get; }
+        public IDictionary<string, (Transaction transaction, string transactionHash)> Transactions { get; }
         #endregion
         #region EVENTHANDLER
         /// <summary>
@@ -236,12 +235,12 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         }
         #endregion
         #region PRIVATE METHODS       
-        private async Task<(TmsApiError, IList<string>)> GetTransactionIdsAsync()
+        private async Task<(TmsApiError error, IList<string> transactionIds)> GetTransactionIdsAsync()
         {
             logger.LogInformation("Begin: {0}", nameof(GetTransactionIdsAsync));
             // Starts as success with an empty list, so every failure path returns an empty list
             // together with the error code.
-            var result = (TmsApiError.None, (IList<string>) new List<string>());
+            (TmsApiError error, IList<string> transactionIds) result = (TmsApiError.None, new List<string>());
             var requestUri = options.Value.BaseUri + options.Value.TransactionRequestUri;
             try
             {
@@ -250,27 +249,27 @@ namespace Torderel.Security.SmartVerify.Shared.Services
                 var transactionIds = await JsonSerializer.DeserializeAsync<TransactionIds>(stream).ConfigureAwait(true);
                 // A body holding the JSON literal null deserializes to null. Dereferencing it
                 // throws NullReferenceException, which is then reported as Deserialize.
-                result.Item2 = transactionIds.TransactionsIds;
+                result.transactionIds = transactionIds.TransactionsIds;
             }
             catch (HttpRequestException ex)
             {
                 logger.LogError("Error (Exception) - " + ex.Message + " - " + "An error occurred on GET {0}", requestUri);
-                result.Item1 = TmsApiError.HttpRequest;
+                result.error = TmsApiError.HttpRequest;
             }
             catch (JsonException ex)
             {             
                 logger.LogError("Error (Exception) - " + ex.Message + " - TransactionIds could not be deserialized.");
-                result.Item1 = TmsApiError.Deserialize;
+                result.error = TmsApiError.Deserialize;
             }
             catch (NotSupportedException ex)
             {
                 logger.LogError("Error (Exception) - " + ex.Message + " - TransactionIds could not be deserialized.");
-                result.Item1 = TmsApiError.Deserialize;
+                result.error = TmsApiError.Deserialize;
             }
             catch (NullReferenceException ex)
             {
                 logger.LogError("Error (Exception) - " + ex.Message + " - TransactionIds could not be deserialized.");
-                result.Item1 = TmsApiError.Deserialize;
+                result.error = TmsApiError.Deserialize;
             }
             logger.LogInformation("End: {0}", nameof(GetTransactionIdsAsync));
             return result;
@@ -279,10 +278,10 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         /// Has no catch of its own. HTTP, JSON and null errors propagate to
         /// UpdateTransactionsInternAsync, which maps them to error codes per transaction.
         /// </summary>
-        private async Task<(Transaction, string)> GetTransactionAndRawDataByIdAsync(string transactionId)
+        private async Task<(Transaction transaction, string transactionHash)> GetTransactionAndHashByIdAsync(string transactionId)
         {
-            logger.LogInformation("Begin: {0}", nameof(GetTransactionAndRawDataByIdAsync));
-            (Transaction, string) selected = default;
+            logger.LogInformation("Begin: {0}", nameof(GetTransactionAndHashByIdAsync));
+            (Transaction transaction, string transactionHash) result = default;
             var requestUri = options.Value.BaseUri + options.Value.TransactionRequestUri + transactionId;
             logger.LogInformation("requestUri: {0}", requestUri);
             var stream = await httpClientService.HttpClient.GetStreamAsync(requestUri).ConfigureAwait(true);
@@ -294,15 +293,15 @@ namespace Torderel.Security.SmartVerify.Shared.Services
                 await stream.CopyToAsync(memoryStream).ConfigureAwait(true);
                 memoryStream.Position = 0;
                 var transaction = await JsonSerializer.DeserializeAsync<Transaction>(memoryStream).ConfigureAwait(true);
-                selected.Item1 = transaction;
+                result.transaction = transaction;
                 // Rewound again because deserialization left the position at the end, and the
                 // digest must cover the same bytes that were parsed.
                 memoryStream.Position = 0;
-                // The digest of the exact response bytes is stored as the raw-data value beside
+                // The digest of the exact response bytes is stored as the hash value beside
                 // the transaction.
-                selected.Item2 = memoryStream.ToSha512HexString();
-                logger.LogInformation("End: {0}", nameof(GetTransactionAndRawDataByIdAsync));
-                return selected;
+                result.transactionHash = memoryStream.ToSha512HexString();
+                logger.LogInformation("End: {0}", nameof(GetTransactionAndHashByIdAsync));
+                return result;
             }
             finally
             {
@@ -314,7 +313,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         {
             logger.LogInformation("Begin: {0}", nameof(UpdateTransactionsInternAsync));
             var error = TmsApiError.None;
-            //cleanup transactions and raw data
+            //cleanup transactions and hashes
             var removeIds = Transactions.Keys.Except(transactionIds);
             foreach (var removeId in removeIds)
             {
@@ -325,7 +324,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
                     TransactionRemoved?.Invoke(this, removeId);
                 }
             }
-            //fetch transactions and raw data if not in memory
+            //fetch transactions and hashes if not in memory
             var transactionAdditionIds = transactionIds.Except(Transactions.Keys);
             foreach (var transactionId in transactionAdditionIds)
             {
@@ -334,10 +333,10 @@ namespace Torderel.Security.SmartVerify.Shared.Services
                 // stored, so the next update tries it again.
                 try
                 {
-                    var (transaction, rawData) = await GetTransactionAndRawDataByIdAsync(transactionId).ConfigureAwait(true);
+                    var (transaction, transactionHash) = await GetTransactionAndHashByIdAsync(transactionId).ConfigureAwait(true);
                     // TryAdd fails if the ID was stored in the meantime; then the event is not
                     // raised and the fetched data is discarded.
-                    if (Transactions.TryAdd(transactionId, (transaction, rawData)))
+                    if (Transactions.TryAdd(transactionId, (transaction, transactionHash)))
                     {
                         TransactionAdded?.Invoke(this, (transactionId, transaction));
                     }

@@ -118,9 +118,8 @@ public class TransactionsService : ITransactionsService
         var utcNow = DateTime.UtcNow;
         // Expired handlers must not add to TransactionEntities while this loop runs, since adding
         // to a Dictionary during enumeration throws InvalidOperationException.
-        foreach (var (id, transactionEntity) in TransactionEntities)
+        foreach (var (transactionId, transactionEntity) in TransactionEntities)
         {
-            var transactionId = id;
             // Nothing is removed here, so an expired entity is reported on every tick until the
             // removed handler drops it. Example: with ValidTo at 09:30:00 UTC, ticks at 09:30:10
             // and 09:30:25 both raise the event.
@@ -133,7 +132,7 @@ public class TransactionsService : ITransactionsService
     /// non-blank string. If encryption or signing gives a blank result, nothing is posted, an error
     /// is logged and NotSuccessful is returned.
     /// </summary>
-    private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, SecureString result)
+    private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, SecureString responseOrPassword)
     {
         var apiError = TmsApiError.None;
         var transactionId = transaction.TransactionData.TransactionId;
@@ -143,7 +142,7 @@ public class TransactionsService : ITransactionsService
         var publicCertificate =  transaction.ApplicationData.PubCert;
         // The plaintext answer stays in the SecureString until the adapter encrypts it for the
         // transaction's certificate.
-        var encryptedResponse = await smartCardServiceAdapter.EncryptAsync(result, publicCertificate).ConfigureAwait(true);
+        var encryptedResponse = await smartCardServiceAdapter.EncryptAsync(responseOrPassword, publicCertificate).ConfigureAwait(true);
         if (!string.IsNullOrWhiteSpace(encryptedResponse))
         {
             var response = new Response
@@ -201,17 +200,17 @@ public class TransactionsService : ITransactionsService
     /// else is logged and thrown as NotImplementedException, which leaves this method and its
     /// caller, whether the added handler or initialization.
     /// </summary>
-    private TransactionEntity CreateTransactionEntity(string addedId)
+    private TransactionEntity CreateTransactionEntity(string transactionId)
     {
         TransactionEntity transactionEntity;
-        var transaction = tmsRestApiService.Transactions[addedId].transaction;
+        var transaction = tmsRestApiService.Transactions[transactionId].transaction;
         switch (transaction.TransactionData.TransactionType)
         {
             case "confirmation":
-                transactionEntity = CreateConfirmationTransactionEntity(addedId, transaction.TransactionData);
+                transactionEntity = CreateConfirmationTransactionEntity(transactionId, transaction.TransactionData);
                 break;
             case "ebics":
-                transactionEntity = CreateEbicsTransactionEntity(addedId, transaction.TransactionData);
+                transactionEntity = CreateEbicsTransactionEntity(transactionId, transaction.TransactionData);
                 break;
             default:
                 var exception = new NotImplementedException("Unknown Transaction Type");
@@ -226,7 +225,7 @@ public class TransactionsService : ITransactionsService
     /// Requires ConfirmationData. ValidTo comes from the UTC form of Timeout, which matches the
     /// DateTime.UtcNow comparison in the expiry scan.
     /// </summary>
-    private static ConfirmationTransactionEntity CreateConfirmationTransactionEntity(string addedId, TransactionData transactionData)
+    private static ConfirmationTransactionEntity CreateConfirmationTransactionEntity(string transactionId, TransactionData transactionData)
     {
         var displayData = transactionData.ConfirmationData!.DisplayData;
         // Copying into a new list keeps the deferred queries independent of later changes to the
@@ -236,9 +235,9 @@ public class TransactionsService : ITransactionsService
 
         // At most three rows, lowest OverviewPos first. Example: positions 5, none, 2, 3, 1 give
         // the rows at positions 1, 2 and 3.
-        var overviewValues = GetTransactionOverviewValueEntries(displayDataTransactionInformation).Take(3);
+        var overviewValues = GetTransactionOverviewValueEntities(displayDataTransactionInformation).Take(3);
         return new ConfirmationTransactionEntity(
-            addedId, 
+            transactionId, 
             transactionData.Timeout.UtcDateTime,
             displayData.TransactionTitle,
             displayData.TransactionDescription, 
@@ -255,16 +254,16 @@ public class TransactionsService : ITransactionsService
     /// Builds rows as in the confirmation case, plus the Ebics key id and name and the
     /// enforced-password flag; requires EbicsData.
     /// </summary>
-    private static EbicsTransactionEntity CreateEbicsTransactionEntity(string addedId, TransactionData transactionData)
+    private static EbicsTransactionEntity CreateEbicsTransactionEntity(string transactionId, TransactionData transactionData)
     {
         var displayData = transactionData.EbicsData!.DisplayData;
         var displayDataTransactionInformation = new List<TransactionInformation>(displayData.TransactionInformation);
         var transactionValues = GetTransactionValueEntities(displayDataTransactionInformation);
-        var overviewValues = GetTransactionOverviewValueEntries(displayDataTransactionInformation).Take(3);
+        var overviewValues = GetTransactionOverviewValueEntities(displayDataTransactionInformation).Take(3);
 
         var enforcePasswordInput = transactionData.EbicsData.EnforcePasswordInput;
         return new EbicsTransactionEntity(
-            addedId, 
+            transactionId, 
             transactionData.EbicsData.EbicsKeyId,
             displayData.TransactionTitle, 
             displayData.TransactionDescription, 
@@ -286,7 +285,7 @@ public class TransactionsService : ITransactionsService
     /// positions keep their input order because OrderBy is stable. Titles are upper-cased in the
     /// current UI culture.
     /// </summary>
-    private static IEnumerable<TransactionValueEntity> GetTransactionOverviewValueEntries(IEnumerable<TransactionInformation> displayDataTransactionInformation)
+    private static IEnumerable<TransactionValueEntity> GetTransactionOverviewValueEntities(IEnumerable<TransactionInformation> displayDataTransactionInformation)
     {
         return displayDataTransactionInformation
             .OrderBy(x => x.OverviewPos)

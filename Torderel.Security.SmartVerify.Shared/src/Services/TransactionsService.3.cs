@@ -141,7 +141,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         /// its hash, then posts both. If encryption or signing gives an empty result, an error is
         /// logged and NotSuccessful is returned.
         /// </summary>
-        private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, string result)
+        private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, string responseOrPassword)
         {
             TmsApiError apiError = TmsApiError.None;
 
@@ -152,7 +152,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 
             string pubCert = transaction.ApplicationData.PubCert;
 
-            string encryptedResponse = await smartCardServiceAdapter.EncryptAsync(result, pubCert).ConfigureAwait(true);
+            string encryptedResponse = await smartCardServiceAdapter.EncryptAsync(responseOrPassword, pubCert).ConfigureAwait(true);
             if (!string.IsNullOrWhiteSpace(encryptedResponse))
             {
                 Response response = new Response {EncryptedResponse = encryptedResponse, TransactionHash = transactionHash};
@@ -200,22 +200,22 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         /// Only the types "confirmation" and "ebics" are known. Any other type throws, which also
         /// aborts the constructor when it comes from the initial list.
         /// </summary>
-        private TransactionEntity CreateTransactionEntity(string addedId)
+        private TransactionEntity CreateTransactionEntity(string transactionId)
         {
             TransactionEntity transactionEntity;
 
-            Transaction transaction = tmsRestApiService.Transactions[addedId].transaction;
+            Transaction transaction = tmsRestApiService.Transactions[transactionId].transaction;
             switch (transaction.TransactionData.TransactionType)
             {
                 case "confirmation":
                 {
-                    transactionEntity = CreateConfirmationTransactionEntity(addedId, transaction.TransactionData);
+                    transactionEntity = CreateConfirmationTransactionEntity(transactionId, transaction.TransactionData);
 
                     break;
                 }
                 case "ebics":
                 {
-                    transactionEntity = CreateEbicsTransactionEntity(addedId, transaction.TransactionData);
+                    transactionEntity = CreateEbicsTransactionEntity(transactionId, transaction.TransactionData);
 
                     break;
                 }
@@ -230,7 +230,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
             return transactionEntity;
         }
 
-        private static ConfirmationTransactionEntity CreateConfirmationTransactionEntity(string addedId, TransactionData transactionData)
+        private static ConfirmationTransactionEntity CreateConfirmationTransactionEntity(string transactionId, TransactionData transactionData)
         {
             DisplayData displayData = transactionData.ConfirmationData.DisplayData;
 
@@ -240,9 +240,9 @@ namespace Torderel.Security.SmartVerify.Shared.Services
             IEnumerable<TransactionValueEntity> transactionValueEntities = GetTransactionValueEntities(transactionInformations);
 
             // The overview shows at most three entries with the lowest OverviewPos.
-            IEnumerable<TransactionValueEntity> transactionOverviewValueEntries = GetTransactionOverviewValueEntries(transactionInformations).Take(3);
+            IEnumerable<TransactionValueEntity> transactionOverviewValueEntries = GetTransactionOverviewValueEntities(transactionInformations).Take(3);
 
-            return new ConfirmationTransactionEntity(addedId,
+            return new ConfirmationTransactionEntity(transactionId,
                                                      transactionData.Timeout.UtcDateTime,
                                                      displayData.TransactionTitle,
                                                      displayData.TransactionDescription,
@@ -255,18 +255,18 @@ namespace Torderel.Security.SmartVerify.Shared.Services
                                                      transactionValueEntities);
         }
 
-        private static EbicsTransactionEntity CreateEbicsTransactionEntity(string addedId, TransactionData transactionData)
+        private static EbicsTransactionEntity CreateEbicsTransactionEntity(string transactionId, TransactionData transactionData)
         {
             DisplayData displayData = transactionData.EbicsData.DisplayData;
 
             List<TransactionInformation> transactionInformations = new List<TransactionInformation>(displayData.TransactionInformation);
             IEnumerable<TransactionValueEntity> transactionValueEntities = GetTransactionValueEntities(transactionInformations);
 
-            IEnumerable<TransactionValueEntity> transactionOverviewValueEntries = GetTransactionOverviewValueEntries(transactionInformations).Take(3);
+            IEnumerable<TransactionValueEntity> transactionOverviewValueEntries = GetTransactionOverviewValueEntities(transactionInformations).Take(3);
 
             bool enforcePasswordInput = transactionData.EbicsData.EnforcePasswordInput;
 
-            return new EbicsTransactionEntity(addedId,
+            return new EbicsTransactionEntity(transactionId,
                                               transactionData.EbicsData.EbicsKeyId,
                                               displayData.TransactionTitle,
                                               displayData.TransactionDescription,
@@ -282,7 +282,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
                                               transactionValueEntities);
         }
 
-        private static IEnumerable<TransactionValueEntity> GetTransactionOverviewValueEntries(IEnumerable<TransactionInformation> displayDataTransactionInformation)
+        private static IEnumerable<TransactionValueEntity> GetTransactionOverviewValueEntities(IEnumerable<TransactionInformation> displayDataTransactionInformation)
         {
             // OrderBy places null positions first and the Where drops them, so only entries with a
             // position appear, in ascending order. Titles are upper-cased in the UI culture. The

@@ -122,9 +122,8 @@ public class TransactionsService : ITransactionsService
         // Handlers of TransactionEntityExpired must not add to TransactionEntities during this
         // loop, because adding to a Dictionary while it is enumerated throws
         // InvalidOperationException.
-        foreach (var (id, transactionEntity) in TransactionEntities)
+        foreach (var (transactionId, transactionEntity) in TransactionEntities)
         {
-            var transactionId = id;
             // Expired entities stay in the map, so each one is reported again on every tick until
             // OnTmsRestApiServiceTransactionRemoved drops it. Example: with ValidTo at 10:00:00
             // UTC, ticks at 10:00:05 and 10:00:20 both raise the event.
@@ -137,7 +136,7 @@ public class TransactionsService : ITransactionsService
     /// non-blank string. When encryption or signing gives a blank result, nothing is sent, the
     /// failure is logged and TmsApiError.NotSuccessful is returned.
     /// </summary>
-    private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, SecureString result)
+    private async Task<TmsApiError> PostResponseAsync(Transaction transaction, string transactionHash, SecureString responseOrPassword)
     {
         var apiError = TmsApiError.None;
         var transactionId = transaction.TransactionData.TransactionId;
@@ -147,7 +146,7 @@ public class TransactionsService : ITransactionsService
         var publicCertificate =  transaction.ApplicationData.PubCert;
         // The answer is encrypted for the certificate supplied with the transaction's application
         // data.
-        var encryptedResponse = await smartCardServiceAdapter.EncryptAsync(result, publicCertificate).ConfigureAwait(true);
+        var encryptedResponse = await smartCardServiceAdapter.EncryptAsync(responseOrPassword, publicCertificate).ConfigureAwait(true);
         if (!string.IsNullOrWhiteSpace(encryptedResponse))
         {
             var response = new Response
@@ -207,17 +206,17 @@ public class TransactionsService : ITransactionsService
     /// including a different casing, is logged and thrown as NotImplementedException, which leaves
     /// this method and whichever handler or constructor called it.
     /// </summary>
-    private TransactionEntity CreateTransactionEntity(string addedId)
+    private TransactionEntity CreateTransactionEntity(string transactionId)
     {
         TransactionEntity transactionEntity;
-        var transaction = tmsRestApiService.Transactions[addedId].transaction;
+        var transaction = tmsRestApiService.Transactions[transactionId].transaction;
         switch (transaction.TransactionData.TransactionType)
         {
             case "confirmation":
-                transactionEntity = CreateConfirmationTransactionEntity(addedId, transaction.TransactionData);
+                transactionEntity = CreateConfirmationTransactionEntity(transactionId, transaction.TransactionData);
                 break;
             case "ebics":
-                transactionEntity = CreateEbicsTransactionEntity(addedId, transaction.TransactionData);
+                transactionEntity = CreateEbicsTransactionEntity(transactionId, transaction.TransactionData);
                 break;
             default:
                 var exception = new NotImplementedException("Unknown Transaction Type");
@@ -232,7 +231,7 @@ public class TransactionsService : ITransactionsService
     /// Requires ConfirmationData for a confirmation transaction. ValidTo comes from the UTC form of
     /// Timeout, which the expiry timer compares with DateTime.UtcNow.
     /// </summary>
-    private static ConfirmationTransactionEntity CreateConfirmationTransactionEntity(string addedId, TransactionData transactionData)
+    private static ConfirmationTransactionEntity CreateConfirmationTransactionEntity(string transactionId, TransactionData transactionData)
     {
         var displayData = transactionData.ConfirmationData!.DisplayData;
         // The new list is a copy, so the deferred queries below are unaffected by later changes to
@@ -242,9 +241,9 @@ public class TransactionsService : ITransactionsService
 
         // Keeps the first three rows by OverviewPos. Example: OverviewPos values 2, none, 1, 4, 3
         // give the rows at positions 1, 2 and 3.
-        var overviewValues = GetTransactionOverviewValueEntries(displayDataTransactionInformation).Take(3);
+        var overviewValues = GetTransactionOverviewValueEntities(displayDataTransactionInformation).Take(3);
         return new ConfirmationTransactionEntity(
-            addedId, 
+            transactionId, 
             transactionData.Timeout.UtcDateTime,
             displayData.TransactionTitle,
             displayData.TransactionDescription, 
@@ -261,16 +260,16 @@ public class TransactionsService : ITransactionsService
     /// Builds rows the same way as the confirmation case, and adds the Ebics key id, the key name
     /// and the password-input flag; requires EbicsData to be present.
     /// </summary>
-    private static EbicsTransactionEntity CreateEbicsTransactionEntity(string addedId, TransactionData transactionData)
+    private static EbicsTransactionEntity CreateEbicsTransactionEntity(string transactionId, TransactionData transactionData)
     {
         var displayData = transactionData.EbicsData!.DisplayData;
         var displayDataTransactionInformation = new List<TransactionInformation>(displayData.TransactionInformation);
         var transactionValues = GetTransactionValueEntities(displayDataTransactionInformation);
-        var overviewValues = GetTransactionOverviewValueEntries(displayDataTransactionInformation).Take(3);
+        var overviewValues = GetTransactionOverviewValueEntities(displayDataTransactionInformation).Take(3);
 
         var enforcePasswordInput = transactionData.EbicsData.EnforcePasswordInput;
         return new EbicsTransactionEntity(
-            addedId, 
+            transactionId, 
             transactionData.EbicsData.EbicsKeyId,
             displayData.TransactionTitle, 
             displayData.TransactionDescription, 
@@ -292,7 +291,7 @@ public class TransactionsService : ITransactionsService
     /// is stable, so rows with equal positions keep their input order. Titles are upper-cased with
     /// the current UI culture.
     /// </summary>
-    private static IEnumerable<TransactionValueEntity> GetTransactionOverviewValueEntries(IEnumerable<TransactionInformation> displayDataTransactionInformation)
+    private static IEnumerable<TransactionValueEntity> GetTransactionOverviewValueEntities(IEnumerable<TransactionInformation> displayDataTransactionInformation)
     {
         return displayDataTransactionInformation
             .OrderBy(x => x.OverviewPos)

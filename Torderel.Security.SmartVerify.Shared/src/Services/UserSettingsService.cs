@@ -109,11 +109,11 @@ namespace Torderel.Security.SmartVerify.Shared.Services
         private void LoadSmartCardsDictionary()
         {
             SmartCards.Clear();
-            foreach (var sc in userSettings.SmartCards)
+            foreach (var smartCard in userSettings.SmartCards)
             {
                 // Cards are keyed by serial number; if the file lists the same serial twice,
                 // TryAdd keeps the first card and silently drops the later ones.
-                _ = SmartCards.TryAdd(sc.SerialNumber, sc);
+                _ = SmartCards.TryAdd(smartCard.SerialNumber, smartCard);
             }
         }
 
